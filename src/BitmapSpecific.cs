@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Windows.Forms;
-using ImageLib;
+using static Dark.ImageLib;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;

@@ -252,6 +252,29 @@ namespace Dark
             br.Close();
         }
 
+        /// <summary>
+        /// Writes the value of every node that ReadMetaValues reads, at the same place.
+        /// </summary>
+        public void SaveMetaValues()
+        {
+            BinaryWriter bw = new BinaryWriter(new FileStream(map.path, FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite));
+            for (int i = 0; i < Nodes.Count; i++)
+            {
+                if (Nodes[i].IsVisible)
+                {
+                    if (Nodes[i].Parent == null)
+                    {
+                        Nodes[i].SaveChanges(bw, -1);
+                    }
+                    else if (Nodes[i].Parent.IsVisible && Nodes[i].Parent.Enabled)
+                    {
+                        Nodes[i].SaveChanges(bw, Nodes[i].Parent.atmChunk);
+                    }
+                }
+            }
+            bw.Close();
+        }
+
         public void DisplayMeta(Panel pnl)
         {
             pnl.SuspendLayout();

@@ -196,6 +196,9 @@ namespace Dark
 
             //do this now or it'll mess with the metaOffsetsthemselves (index metaoffset)
             int backupMTgL = this.index.secondaryMagicConstant - this.header.metaStart;
+            // Every meta has moved by sizeIncrease, so the secondary magic drops by it, as it does
+            // wherever data before the meta moves.
+            this.index.secondaryMagic = backupMTgL;
             int backupsizeIncreaseTagsMetaOffStart = tag.MetaOffset + sizeIncrease;
             // The new tag's meta goes where the last tag's meta used to be, and the last tag moves
             // up by the new meta size.
@@ -271,6 +274,44 @@ namespace Dark
                 {
                     bw.BaseStream.Position = i;
                     bw.Write(backupCacheMetaOff + metaAdjustValue + backupMTgL);
+                }
+            }
+
+            // The unicode tables and internal bitmap raw lie after the file table, so their file
+            // offsets move with it, as Tags.WriteSelectedTag moves them.
+            int rawShift = tag.Path.Length + 1 + 4;
+            for (int i = 0; i < 8; i++)
+            {
+                br.BaseStream.Position = this.tags.tagsList[0].MetaOffset + sizeIncrease + 400 + 28 * i + 8;
+                int indexOffset = br.ReadInt32(), tableOffset = br.ReadInt32();
+                bw.BaseStream.Position -= 8;
+                bw.Write(indexOffset + rawShift);
+                bw.Write(tableOffset + rawShift);
+            }
+            for (int i = 0; i < this.tags.tagsList.Length; i++)
+            {
+                if (this.tags.tagsList[i].Type != "bitm")
+                    continue;
+                // The last tag's meta moved on past the new tag's meta as well.
+                br.BaseStream.Position = (i == this.tags.tagsList.Length - 1 ? backupLTMP.MetaOffset : this.tags.tagsList[i].MetaOffset + sizeIncrease) + 68;
+                int count = br.ReadInt32();
+                int paddress = br.ReadInt32() - this.index.secondaryMagic;
+                for (int ii = 0; ii < count; ii++)
+                {
+                    for (int iii = 0; iii < 6; iii++)
+                    {
+                        br.BaseStream.Position = paddress + ii * 116 + 28 + iii * 4;
+                        int offset = br.ReadInt32();
+                        if (offset == -1)
+                            break;
+                        RawLocations rled = RawLocations.Internal;
+                        this.rawData.ParseSPointer(ref offset, ref rled);
+                        if (rled == RawLocations.Internal)
+                        {
+                            bw.BaseStream.Position -= 4;
+                            bw.Write(offset + rawShift);
+                        }
+                    }
                 }
             }
 

@@ -1,10 +1,7 @@
 using System.Windows.Forms;
-using SandDock;
 using Microsoft.DirectX;
 using Microsoft.DirectX.Direct3D;
-using Microsoft.DirectX.Direct3DX;
 using System.Drawing;
-using Wrench;
 
 namespace Dark
 {

@@ -9,6 +9,27 @@ namespace Dark
         public long[] offsetsList;
 
         /// <summary>
+        /// The string index holds one offset per string, from stringsOffset; each string ends with
+        /// a zero byte. offsetsList keeps each string's file offset.
+        /// </summary>
+        public Strings(Map map, BinaryReader br)
+        {
+            this.map = map;
+            stringsList = new string[map.header.stringCount];
+            offsetsList = new long[map.header.stringCount];
+            char c;
+            for (int i = 0; i < map.header.stringCount; i++)
+            {
+                br.BaseStream.Position = map.header.stringsIndex + i * 4;
+                offsetsList[i] = map.header.stringsOffset + br.ReadInt32();
+                br.BaseStream.Position = offsetsList[i];
+                stringsList[i] = "";
+                while ((c = br.ReadChar()) != '\0')
+                    stringsList[i] += c;
+            }
+        }
+
+        /// <summary>
         /// Overwrites characters at the recorded offset without any length check. A longer string
         /// runs over the bytes that follow, and a shorter one leaves the old tail in place.
         /// </summary>

@@ -1,0 +1,86 @@
+using System;
+using System.IO;
+using System.Windows.Forms;
+
+namespace Dark.Tests
+{
+    /// <summary>
+    /// Each test gets its own folder for maps, settings and sound caches, and a main window that
+    /// is closed after it.
+    /// </summary>
+    public class MapTest : IDisposable
+    {
+        protected string dir;
+        protected Form1 form1;
+
+        public MapTest()
+        {
+            dir = Path.Combine(Path.GetTempPath(), "dark-tests-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            Globals.folder = dir + Path.DirectorySeparatorChar;
+            Globals.sav = Globals.folder + "Settings.cfg";
+            Globals.clonerMemoryNodes.Clear();
+            Globals.SoundCachePaths.Clear();
+            form1 = new Form1();
+            form1.Show();
+        }
+
+        public void Dispose()
+        {
+            form1.Close();
+            form1.Dispose();
+            Directory.Delete(dir, true);
+        }
+
+        protected string MapPath(string name)
+        {
+            return Path.Combine(dir, name);
+        }
+
+        /// <summary>
+        /// Writes the map, with its shared map named in the settings, and opens it.
+        /// </summary>
+        protected MapForm Open(TestMap testMap, string name = "test.map")
+        {
+            testMap.SharedPath = MapPath("shared.map");
+            Globals.sharedLoc = testMap.SharedPath;
+            return form1.OpenMap(testMap.Write(MapPath(name)));
+        }
+
+        protected MapForm Reopen(MapForm mapForm)
+        {
+            string path = mapForm.map.path;
+            mapForm.Close();
+            return form1.OpenMap(path);
+        }
+
+        /// <summary>
+        /// Chooses a tag in the window's tree, by type.
+        /// </summary>
+        protected static void Select(MapForm mapForm, int tagIndex)
+        {
+            Tag tag = mapForm.map.tags.tagsList[tagIndex];
+            mapForm.sortBox.SelectedIndex = 0;
+            mapForm.typeBox.SelectedIndex = 0;
+            foreach (TreeNode typeNode in mapForm.tagTree.Nodes)
+                if (typeNode.Text == tag.Type)
+                    foreach (TreeNode node in typeNode.Nodes)
+                        if (node.Text == tag.Path)
+                            mapForm.tagTree.SelectedNode = node;
+        }
+
+        protected static byte[] ReadBytes(string path, long offset, int count)
+        {
+            using (BinaryReader br = new BinaryReader(File.OpenRead(path)))
+            {
+                br.BaseStream.Position = offset;
+                return br.ReadBytes(count);
+            }
+        }
+
+        protected static int ReadInt(string path, long offset)
+        {
+            return BitConverter.ToInt32(ReadBytes(path, offset, 4), 0);
+        }
+    }
+}
