@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Windows.Forms;
 
 namespace Dark.Tests
@@ -67,6 +68,48 @@ namespace Dark.Tests
                     foreach (TreeNode node in typeNode.Nodes)
                         if (node.Text == tag.Path)
                             mapForm.tagTree.SelectedNode = node;
+        }
+
+        /// <summary>
+        /// Answers the next file dialog with a path, as a user types it and presses its button.
+        /// </summary>
+        protected static void AnswerFileDialog(string path)
+        {
+            Timer timer = new Timer();
+            timer.Interval = 200;
+            timer.Tick += delegate
+            {
+                foreach (Form form in Application.OpenForms)
+                {
+                    if (!form.Modal)
+                        continue;
+                    timer.Dispose();
+                    // The file name is the topmost of the dialog's boxes under its file list.
+                    form.Controls.OfType<ComboBox>().Where(box => box.GetType() == typeof(ComboBox)).OrderBy(box => box.Top).First().Text = path;
+                    form.Controls.OfType<Button>().First(button => button.Text == "Save" || button.Text == "Open").PerformClick();
+                    return;
+                }
+            };
+            timer.Start();
+        }
+
+        /// <summary>
+        /// Clicks a button of one of the window's tabs.
+        /// </summary>
+        protected static void Click(MapForm mapForm, string tab, string button)
+        {
+            TabPage page = mapForm.tabs.TabPages.Cast<TabPage>().First(p => p.Text == tab);
+            mapForm.tabs.SelectedTab = page;
+            page.Controls.OfType<FlowLayoutPanel>().First().Controls.OfType<Button>().First(b => b.Text == button).PerformClick();
+        }
+
+        /// <summary>
+        /// Clicks a button of the window's tool strip.
+        /// </summary>
+        protected static void ClickTool(MapForm mapForm, string button)
+        {
+            ToolStrip toolStrip = mapForm.Controls.OfType<ToolStrip>().First(strip => !(strip is StatusStrip));
+            toolStrip.Items.Cast<ToolStripItem>().First(item => item.Text == button).PerformClick();
         }
 
         protected static byte[] ReadBytes(string path, long offset, int count)
