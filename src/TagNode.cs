@@ -113,7 +113,7 @@ namespace Dark
                 // Writes the null class marker only when the map did not already hold one.
                 if (!tagTypeInMapIsNull)
                 {
-                    bw.Write("ÿÿÿÿ".ToCharArray());
+                    bw.Write(-1);
                     tagTypeInMapIsNull = true;
                 }
             }

@@ -1,0 +1,140 @@
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Windows.Forms;
+using Xunit;
+
+namespace Dark.Tests
+{
+    /// <summary>
+    /// The meta editor: a tag's plugin shown as controls, its values read, changed and saved.
+    /// </summary>
+    public class MetaTests : MapTest
+    {
+        static List<T> Controls<T>(Control root) where T : Control
+        {
+            List<T> found = new List<T>();
+            foreach (Control control in root.Controls)
+            {
+                if (control is T)
+                    found.Add((T)control);
+                found.AddRange(Controls<T>(control));
+            }
+            return found;
+        }
+
+        static TestMap TwoBitmaps()
+        {
+            TestMap testMap = new TestMap();
+            testMap.Bitmaps.Add(new TestMap.Bitmap { Width = 16, Height = 24, Format = BitmapFormat.DXT1, Flags = 8, Raw = TestMap.Pattern(16 * 24 / 2, 3) });
+            return testMap;
+        }
+
+        [Fact]
+        public void BitmPluginShowsTheValuesAndSavesChangedOnes()
+        {
+            TestMap testMap = TwoBitmaps();
+            MapForm mapForm = Open(testMap);
+            Select(mapForm, 4);
+
+            List<TextBox> boxes = Controls<TextBox>(mapForm.metaPanel);
+            ComboBox format = Controls<ComboBox>(mapForm.metaPanel)[1];
+            CheckBox swizzled = Controls<CheckBox>(mapForm.metaPanel).Single();
+            Assert.Equal(new[] { "8", "8", "1", "0" }, boxes.Take(4).Select(box => box.Text));
+            Assert.Equal("A8R8G8B8", format.Text);
+            Assert.False(swizzled.Checked);
+
+            boxes[1].Text = "32";
+            format.SelectedItem = "DXT1";
+            swizzled.Checked = true;
+            Click(mapForm, "Meta", "Save");
+
+            mapForm = Reopen(mapForm);
+            int record = testMap.MetaOffsets[4] + 76;
+            Assert.Equal(new byte[] { 8, 0, 32, 0, 1, 0, 0, 0, 14, 0, 8, 0 }, ReadBytes(mapForm.map.path, record + 4, 12));
+        }
+
+        [Fact]
+        public void AnotherChunkPickedInAStructReadsThatChunk()
+        {
+            MapForm mapForm = Open(TwoBitmaps());
+            Select(mapForm, 4);
+            ComboBox chunks = Controls<ComboBox>(mapForm.metaPanel)[0];
+            chunks.DroppedDown = true;
+            chunks.DroppedDown = false;
+            Assert.Equal(2, chunks.Items.Count);
+
+            chunks.SelectedIndex = 1;
+            Assert.Equal(new[] { "16", "24" }, Controls<TextBox>(mapForm.metaPanel).Take(2).Select(box => box.Text));
+            Assert.Equal("DXT1", Controls<ComboBox>(mapForm.metaPanel)[1].Text);
+            Assert.True(Controls<CheckBox>(mapForm.metaPanel).Single().Checked);
+        }
+
+        [Fact]
+        public void TagReferenceNulledOutIsSavedAsMinusOneInItsEightBytes()
+        {
+            TestMap testMap = new TestMap();
+            MapForm mapForm = Open(testMap);
+            Select(mapForm, 1);
+            List<ComboBox> boxes = Controls<ComboBox>(mapForm.metaPanel);
+            Assert.Equal(new[] { "ltmp", "scenarios\\test\\test_lightmap" }, boxes.Skip(3).Select(box => box.Text));
+
+            boxes[3].SelectedIndex = 0;
+            Click(mapForm, "Meta", "Save");
+
+            int record = testMap.MetaOffsets[1] + 0x218;
+            Assert.Equal(new byte[] { 255, 255, 255, 255, 255, 255, 255, 255, 0, 0, 0, 0 }, ReadBytes(mapForm.map.path, record + 0x18, 12));
+            Assert.Equal(testMap.Idents[2], ReadInt(mapForm.map.path, record + 0x14));
+        }
+
+        [Fact]
+        public void TypeWithoutAPluginLeavesTheEditorEmpty()
+        {
+            MapForm mapForm = Open(new TestMap());
+            Select(mapForm, 4);
+            Select(mapForm, 5);
+
+            Assert.Empty(mapForm.metaPanel.Controls);
+            Assert.Equal("No plugin for mode", mapForm.metaLabel.Text);
+            Click(mapForm, "Meta", "Save");
+        }
+
+        [Fact]
+        public void StringAndUnicodeFieldsAreReadAndSaved()
+        {
+            string plugin = Path.Combine(Application.StartupPath, "Plugins", "Ent", "matg.ent");
+            File.WriteAllText(plugin, "<plugin class=\"matg\"><string32 name=\"Name\" offset=\"0\" visible=\"true\" />" +
+                "<unicode64 name=\"Title\" offset=\"32\" visible=\"true\" /></plugin>");
+            try
+            {
+                TestMap testMap = new TestMap();
+                MapForm mapForm = Open(testMap);
+                using (FileStream fs = new FileStream(mapForm.map.path, FileMode.Open))
+                {
+                    fs.Position = testMap.MetaOffsets[0];
+                    fs.Write(Encoding.ASCII.GetBytes("old name"), 0, 8);
+                    fs.Position = testMap.MetaOffsets[0] + 32;
+                    fs.Write(Encoding.Unicode.GetBytes("Title"), 0, 10);
+                }
+                Select(mapForm, 0);
+                List<TextBox> boxes = Controls<TextBox>(mapForm.metaPanel);
+                Assert.Equal(new[] { "old name", "Title" }, boxes.Select(box => box.Text));
+
+                boxes[0].Text = "new";
+                boxes[1].Text = "Unicode title";
+                Click(mapForm, "Meta", "Save");
+
+                mapForm = Reopen(mapForm);
+                byte[] name = new byte[32];
+                Encoding.ASCII.GetBytes("new").CopyTo(name, 0);
+                Assert.Equal(name, ReadBytes(mapForm.map.path, testMap.MetaOffsets[0], 32));
+                Assert.Equal("Unicode title", Encoding.Unicode.GetString(ReadBytes(mapForm.map.path, testMap.MetaOffsets[0] + 32, 128)).TrimEnd('\0'));
+            }
+            finally
+            {
+                File.Delete(plugin);
+            }
+        }
+    }
+}
