@@ -58,8 +58,10 @@ namespace Dark
         {
             if (new SettingsForm().ShowDialog(this) != DialogResult.OK)
                 return;
-            foreach (Form form in MdiChildren)
-                ((MapForm)form).ShowMeta();
+            // Each map window shows its tag again, with the new meta editor items and shared maps.
+            foreach (MapForm mapForm in MdiChildren)
+                if (mapForm.map.tags.selectedIndex != -1)
+                    mapForm.ShowSelectedTag();
         }
 
         protected override void OnFormClosed(FormClosedEventArgs e)

@@ -34,6 +34,7 @@ namespace Dark
         {
             this.Text = "Settings";
             this.FormBorderStyle = FormBorderStyle.FixedDialog;
+            this.StartPosition = FormStartPosition.CenterParent;
             this.ClientSize = new Size(520, 520);
             int y = 12;
             mainMenuBox = AddLocation("Main menu map", Globals.mainMenuLoc, ref y);

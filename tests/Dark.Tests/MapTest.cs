@@ -22,6 +22,8 @@ namespace Dark.Tests
             Globals.sav = Globals.folder + "Settings.cfg";
             Globals.clonerMemoryNodes.Clear();
             Globals.SoundCachePaths.Clear();
+            Globals.devLoaded = false;
+            Globals.DevWindow = null;
             form1 = new Form1();
             form1.Show();
         }
