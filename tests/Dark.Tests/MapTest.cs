@@ -73,26 +73,34 @@ namespace Dark.Tests
         }
 
         /// <summary>
-        /// Answers the next file dialog with a path, as a user types it and presses its button.
+        /// Acts on the next modal window once it is shown, as a user would.
         /// </summary>
-        protected static void AnswerFileDialog(string path)
+        protected static void OnNextDialog(Action<Form> act)
         {
             Timer timer = new Timer();
             timer.Interval = 200;
             timer.Tick += delegate
             {
-                foreach (Form form in Application.OpenForms)
-                {
-                    if (!form.Modal)
-                        continue;
-                    timer.Dispose();
-                    // The file name is the topmost of the dialog's boxes under its file list.
-                    form.Controls.OfType<ComboBox>().Where(box => box.GetType() == typeof(ComboBox)).OrderBy(box => box.Top).First().Text = path;
-                    form.Controls.OfType<Button>().First(button => button.Text == "Save" || button.Text == "Open").PerformClick();
+                Form dialog = Application.OpenForms.Cast<Form>().FirstOrDefault(form => form.Modal);
+                if (dialog == null)
                     return;
-                }
+                timer.Dispose();
+                act(dialog);
             };
             timer.Start();
+        }
+
+        /// <summary>
+        /// Answers the next file dialog with a path, typed as its file name.
+        /// </summary>
+        protected static void AnswerFileDialog(string path)
+        {
+            OnNextDialog(form =>
+            {
+                // The file name is the topmost of the dialog's boxes under its file list.
+                form.Controls.OfType<ComboBox>().Where(box => box.GetType() == typeof(ComboBox)).OrderBy(box => box.Top).First().Text = path;
+                form.Controls.OfType<Button>().First(button => button.Text == "Save" || button.Text == "Open").PerformClick();
+            });
         }
 
         /// <summary>
