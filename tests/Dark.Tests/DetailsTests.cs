@@ -35,9 +35,9 @@ namespace Dark.Tests
 
             mapForm = Reopen(mapForm);
             Assert.Equal(path, mapForm.map.tags.tagsList[1].Path);
-            for (int i = 0; i < TestMap.Paths.Length; i++)
+            for (int i = 0; i < testMap.Paths.Length; i++)
                 if (i != 1)
-                    Assert.Equal(TestMap.Paths[i], mapForm.map.tags.tagsList[i].Path);
+                    Assert.Equal(testMap.Paths[i], mapForm.map.tags.tagsList[i].Path);
             // Every meta moved on by a block; only the offsets of the unicode tables in the globals
             // and of the bitmap's raw changed.
             byte[][] moved = Metas(mapForm);

@@ -19,7 +19,7 @@ namespace Dark.Tests
         public const int BspSize = 1536;
         public static readonly int FirstIdent = unchecked((int)0xE1740000);
         public static readonly string[] Types = { "matg", "scnr", "sbsp", "ltmp", "bitm", "mode", "snd!" };
-        public static readonly string[] Paths = { "globals\\globals", "scenarios\\test\\test", "scenarios\\test\\test",
+        public string[] Paths = { "globals\\globals", "scenarios\\test\\test", "scenarios\\test\\test",
             "scenarios\\test\\test_lightmap", "textures\\test", "objects\\test\\test", "sound\\test" };
 
         public class Bitmap
