@@ -68,7 +68,7 @@ namespace Dark
             for (int i = 0; i < bitmCount; i++)
             {
                 BitmapInfoList[i] = new BitmapInfo(br);
-                br.BaseStream.Position += 0x74;
+                br.BaseStream.Position = bitmOffset + (i + 1) * 0x74;
             }
             br.Close();
         }

@@ -69,6 +69,7 @@ namespace Dark
             clonerMenu.Items.Add("Inject into this map", null, delegate { InjectClonerNode(); });
             clonerMenu.Items.Add("Remove", null, delegate { RemoveClonerNode(); });
             tv4.ContextMenuStrip = clonerMenu;
+            tv4.NodeMouseClick += delegate(object sender, TreeNodeMouseClickEventArgs e) { tv4.SelectedNode = e.Node; };
             foreach (TreeNode node in Globals.clonerMemoryNodes)
                 tv4.Nodes.Add((TreeNode)node.Clone());
 

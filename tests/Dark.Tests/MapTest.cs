@@ -73,15 +73,16 @@ namespace Dark.Tests
         }
 
         /// <summary>
-        /// Acts on the next modal window once it is shown, as a user would.
+        /// Acts on the next modal window once it is shown, other than one already answered, as a
+        /// user would.
         /// </summary>
-        protected static void OnNextDialog(Action<Form> act)
+        protected static void OnNextDialog(Action<Form> act, Form answered = null)
         {
             Timer timer = new Timer();
             timer.Interval = 200;
             timer.Tick += delegate
             {
-                Form dialog = Application.OpenForms.Cast<Form>().FirstOrDefault(form => form.Modal);
+                Form dialog = Application.OpenForms.Cast<Form>().FirstOrDefault(form => form.Modal && form.Visible && form != answered);
                 if (dialog == null)
                     return;
                 timer.Dispose();
@@ -91,15 +92,18 @@ namespace Dark.Tests
         }
 
         /// <summary>
-        /// Answers the next file dialog with a path, typed as its file name.
+        /// Answers the next file dialog with a path, typed as its file name, then the dialog after
+        /// it, if any.
         /// </summary>
-        protected static void AnswerFileDialog(string path)
+        protected static void AnswerFileDialog(string path, Action<Form> then = null)
         {
             OnNextDialog(form =>
             {
                 // The file name is the topmost of the dialog's boxes under its file list.
                 form.Controls.OfType<ComboBox>().Where(box => box.GetType() == typeof(ComboBox)).OrderBy(box => box.Top).First().Text = path;
                 form.Controls.OfType<Button>().First(button => button.Text == "Save" || button.Text == "Open").PerformClick();
+                if (then != null)
+                    OnNextDialog(then, form);
             });
         }
 
