@@ -61,6 +61,7 @@ namespace Dark
             refsView.View = View.Details;
             refsView.FullRowSelect = true;
             refsView.MultiSelect = false;
+            refsView.HideSelection = false;
             refsView.Columns.Add("Name", 160);
             refsView.Columns.Add("Offset", 70);
             refsView.Columns.Add("Value", 160);

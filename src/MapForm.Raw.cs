@@ -25,6 +25,7 @@ namespace Dark
             rawView.View = View.Details;
             rawView.FullRowSelect = true;
             rawView.MultiSelect = false;
+            rawView.HideSelection = false;
             rawView.Columns.Add("Chunk", 60);
             rawView.Columns.Add("Location", 140);
             rawView.Columns.Add("Offset", 100);

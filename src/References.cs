@@ -104,7 +104,7 @@ namespace Dark
                         if (type == map.tags.tagsList[kk].Type && (id == -1 || id == map.tags.tagsList[kk].Ident))
                         {
                             Ident tData = new Ident();
-                            tData.Offset = offset + ii;
+                            tData.Offset = ii;
                             tData.Type = type;
                             tData.ID = id;
                             tData.Path = id == -1 ? "Nulled Out" : map.tags.tagsList[kk].Path;
@@ -118,7 +118,7 @@ namespace Dark
                         else if (id == map.tags.tagsList[kk].Ident)
                         {
                             Ident tData = new Ident();
-                            tData.Offset = offset + ii;
+                            tData.Offset = ii;
                             tData.ID = id;
                             tData.Type = map.tags.tagsList[kk].Type;
                             tData.Path = map.tags.tagsList[kk].Path;
@@ -143,7 +143,7 @@ namespace Dark
                         if (nul == 0 && strIndex > 0 && strIndex < map.header.stringCount && length == map.strings.stringsList[strIndex].Length)
                         {
                             StringID sData = new StringID();
-                            sData.Offset = offset + ii;
+                            sData.Offset = ii;
                             sData.Name = map.strings.stringsList[strIndex];
                             sList.Add(sData);
                         }
