@@ -57,15 +57,7 @@ namespace Dark
 
         void BuildReferencesTab()
         {
-            refsView = new ListView();
-            refsView.View = View.Details;
-            refsView.FullRowSelect = true;
-            refsView.MultiSelect = false;
-            refsView.HideSelection = false;
-            refsView.Columns.Add("Name", 160);
-            refsView.Columns.Add("Offset", 70);
-            refsView.Columns.Add("Value", 160);
-            refsView.Columns.Add("", 300);
+            refsView = NewListView(new[] { "Name", "Offset", "Value", "" }, new[] { 160, 70, 160, 300 });
             FlowLayoutPanel bar = AddTab("References", refsView);
             AddButton(bar, "Scan", delegate { ScanReferences(false); });
             AddButton(bar, "Scan by plugin", delegate { ScanReferences(true); });

@@ -21,15 +21,7 @@ namespace Dark
 
         void BuildRawTabs()
         {
-            rawView = new ListView();
-            rawView.View = View.Details;
-            rawView.FullRowSelect = true;
-            rawView.MultiSelect = false;
-            rawView.HideSelection = false;
-            rawView.Columns.Add("Chunk", 60);
-            rawView.Columns.Add("Location", 140);
-            rawView.Columns.Add("Offset", 100);
-            rawView.Columns.Add("Size", 100);
+            rawView = NewListView(new[] { "Chunk", "Location", "Offset", "Size" }, new[] { 60, 140, 100, 100 });
             FlowLayoutPanel bar = AddTab("Raw", rawView);
             AddButton(bar, "Play", delegate { PlaySound(); });
             AddButton(bar, "3D view", delegate { ShowModel(); });

@@ -158,6 +158,21 @@ namespace Dark
             return combobox;
         }
 
+        /// <summary>
+        /// A list of rows, one of which can be chosen.
+        /// </summary>
+        ListView NewListView(string[] columns, int[] widths)
+        {
+            ListView listView = new ListView();
+            listView.View = View.Details;
+            listView.FullRowSelect = true;
+            listView.MultiSelect = false;
+            listView.HideSelection = false;
+            for (int i = 0; i < columns.Length; i++)
+                listView.Columns.Add(columns[i], widths[i]);
+            return listView;
+        }
+
         Label AddLabel(FlowLayoutPanel bar, string text)
         {
             Label label = new Label();

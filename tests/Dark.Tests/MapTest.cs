@@ -30,7 +30,8 @@ namespace Dark.Tests
 
         public void Dispose()
         {
-            form1.Close();
+            if (!form1.IsDisposed)
+                form1.Close();
             form1.Dispose();
             Directory.Delete(dir, true);
         }
@@ -124,6 +125,15 @@ namespace Dark.Tests
         {
             ToolStrip toolStrip = mapForm.Controls.OfType<ToolStrip>().First(strip => !(strip is StatusStrip));
             toolStrip.Items.Cast<ToolStripItem>().First(item => item.Text == button).PerformClick();
+        }
+
+        /// <summary>
+        /// The texts of a list's rows.
+        /// </summary>
+        protected static string[][] Rows(ListView listView)
+        {
+            return listView.Items.Cast<ListViewItem>()
+                .Select(item => item.SubItems.Cast<ListViewItem.ListViewSubItem>().Select(sub => sub.Text).ToArray()).ToArray();
         }
 
         protected static byte[] ReadBytes(string path, long offset, int count)

@@ -14,8 +14,7 @@ namespace Dark.Tests
     {
         static string[][] Rows(MapForm mapForm)
         {
-            return mapForm.rawView.Items.Cast<ListViewItem>()
-                .Select(item => item.SubItems.Cast<ListViewItem.ListViewSubItem>().Select(sub => sub.Text).ToArray()).ToArray();
+            return Rows(mapForm.rawView);
         }
 
         [Fact]
@@ -43,7 +42,7 @@ namespace Dark.Tests
         }
 
         [Fact]
-        public void PlayedSoundChunkIsCachedUntilTheSettingsAreSaved()
+        public void PlayedSoundChunkIsCachedUntilTheProgramCloses()
         {
             MapForm mapForm = Open(new TestMap());
             Select(mapForm, 6);
@@ -52,8 +51,9 @@ namespace Dark.Tests
 
             string cache = Globals.SoundCachePaths.Single();
             Assert.Equal(TestMap.Pattern(60, 4), File.ReadAllBytes(cache));
-            Globals.Save();
+            form1.Close();
             Assert.False(File.Exists(cache));
+            Assert.True(File.Exists(Globals.sav));
         }
 
         [Fact]

@@ -13,8 +13,7 @@ namespace Dark.Tests
         static string[][] Rows(MapForm mapForm, int filter)
         {
             mapForm.refsFilterBox.SelectedIndex = filter;
-            return mapForm.refsView.Items.Cast<ListViewItem>()
-                .Select(item => item.SubItems.Cast<ListViewItem.ListViewSubItem>().Select(sub => sub.Text).ToArray()).ToArray();
+            return Rows(mapForm.refsView);
         }
 
         [Fact]
