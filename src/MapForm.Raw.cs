@@ -32,7 +32,7 @@ namespace Dark
             bar = AddTab("Lightmap", palettePicture);
             AddLabel(bar, "Palette");
             paletteBox = AddComboBox(bar, 60, delegate { DrawPalette(); });
-            AddButton(bar, "Save", delegate { lightmap.WritePalettes(map.path); });
+            AddButton(bar, "Save", delegate { if (lightmap != null) lightmap.WritePalettes(map.path); });
         }
 
         void ShowRawChunks()
@@ -53,7 +53,7 @@ namespace Dark
 
         void PlaySound()
         {
-            if (SelectedTag.Type == "snd!" && rawView.SelectedIndices.Count != 0)
+            if (map.tags.selectedIndex != -1 && SelectedTag.Type == "snd!" && rawView.SelectedIndices.Count != 0)
                 statusLabel.Text = "Playing " + map.snd_.PlayChunk(map.rawData.rdh.rawChunks[rawView.SelectedIndices[0]]);
         }
 

@@ -221,7 +221,8 @@ namespace Dark
             {
                 if (node.Nodes.Count != 0)
                     return;
-                path = node.FullPath.Substring(0, node.FullPath.LastIndexOf('.'));
+                // Types are four characters long.
+                path = node.FullPath.Substring(0, node.FullPath.Length - 5);
                 type = node.FullPath.Substring(path.Length + 1);
             }
             else
@@ -283,6 +284,8 @@ namespace Dark
 
         void SaveDetails()
         {
+            if (map.tags.selectedIndex == -1)
+                return;
             map.tags.WriteSelectedTag();
             ReloadMap();
         }
