@@ -42,6 +42,21 @@ namespace Dark.Tests
         }
 
         [Fact]
+        public void ModelWhoseSharedMapIsMissingLoadsNoChunks()
+        {
+            MapForm mapForm = Open(new TestMap());
+            Globals.sharedLoc = MapPath("missing.map");
+            string shown = null;
+            OnNextDialog(form => { shown = form.GetType().Name; form.Close(); });
+            Select(mapForm, 5);
+
+            Assert.Equal("MessageBoxForm", shown);
+            Assert.False(mapForm.map.rawData.rdh.Loaded);
+            Assert.Empty(mapForm.map.rawData.rdh.rawChunks);
+            Assert.Empty(mapForm.rawView.Items);
+        }
+
+        [Fact]
         public void PlayedSoundChunkIsCachedUntilTheProgramCloses()
         {
             MapForm mapForm = Open(new TestMap());
