@@ -333,8 +333,10 @@ namespace Dark
 
         void RemoveClonerNode()
         {
-            if (tv4.SelectedNode != null)
-                Globals.RemoveClonerMemoryNode(tv4.SelectedNode.Index, form1);
+            if (tv4.SelectedNode == null)
+                return;
+            File.Delete(((Tag)tv4.SelectedNode.Tag).MetaExtractPath);
+            Globals.RemoveClonerMemoryNode(tv4.SelectedNode.Index, form1);
         }
 
         protected override void OnFormClosed(FormClosedEventArgs e)
