@@ -13,7 +13,6 @@ namespace Dark.Tests
         public void RenamedStringIdReadsBack()
         {
             MapForm mapForm = Open(new TestMap());
-            mapForm.tabs.SelectedTab = mapForm.stringsBox.Parent as System.Windows.Forms.TabPage;
             mapForm.stringsBox.SelectedIndex = 2;
             Assert.Equal("hello", mapForm.stringText.Text);
             mapForm.stringText.Text = "jelly";
