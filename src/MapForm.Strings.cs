@@ -17,7 +17,14 @@ namespace Dark
         void BuildStringsTabs()
         {
             stringsBox = new ListBox();
-            stringsBox.SelectedIndexChanged += delegate { stringText.Text = stringsBox.SelectedIndex == -1 ? "" : map.strings.stringsList[stringsBox.SelectedIndex]; };
+            stringsBox.SelectedIndexChanged += delegate
+            {
+                stringText.Text = stringsBox.SelectedIndex == -1 ? "" : map.strings.stringsList[stringsBox.SelectedIndex];
+                // A name is written over the old one, so it takes no more characters than that
+                // has; a MaxLength of 0 would take any, so an empty name is read only.
+                stringText.MaxLength = stringText.Text.Length;
+                stringText.ReadOnly = stringText.Text.Length == 0;
+            };
             FlowLayoutPanel bar = AddTab("String IDs", stringsBox);
             stringText = new TextBox();
             stringText.Width = 300;

@@ -30,14 +30,16 @@ namespace Dark
         }
 
         /// <summary>
-        /// Overwrites characters at the recorded offset without any length check. A longer string
-        /// runs over the bytes that follow, and a shorter one leaves the old tail in place.
+        /// Overwrites the string's bytes at the recorded offset with the new characters and their
+        /// terminating zero, without any length check: a longer string runs over the bytes that
+        /// follow, so the String IDs tab takes no more characters than the old string has.
         /// </summary>
         public void WriteString(int indx, string newString)
         {
             BinaryWriter bw = new BinaryWriter(new FileStream(map.path, FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite));//'- Note the write access.
             bw.BaseStream.Position = offsetsList[indx];
             bw.Write(newString.ToCharArray());
+            bw.Write((byte)0);
             bw.Close();
             stringsList[indx] = newString;
         }

@@ -10,16 +10,19 @@ namespace Dark.Tests
     public class StringsTests : MapTest
     {
         [Fact]
-        public void RenamedStringIdReadsBack()
+        public void ShorterStringIdReadsBackAndALongerOneCannotBeTyped()
         {
             MapForm mapForm = Open(new TestMap());
             mapForm.stringsBox.SelectedIndex = 2;
             Assert.Equal("hello", mapForm.stringText.Text);
-            mapForm.stringText.Text = "jelly";
+            Assert.Equal(5, mapForm.stringText.MaxLength);
+            mapForm.stringText.Text = "jel";
             Click(mapForm, "String IDs", "Save");
 
             mapForm = Reopen(mapForm);
-            Assert.Equal(new[] { "default", "test_string", "jelly", "world" }, mapForm.map.strings.stringsList);
+            Assert.Equal(new[] { "default", "test_string", "jel", "world" }, mapForm.map.strings.stringsList);
+            mapForm.stringsBox.SelectedIndex = 1;
+            Assert.Equal(11, mapForm.stringText.MaxLength);
         }
 
         static string[][] Unicode(MapForm mapForm)
