@@ -560,23 +560,17 @@ namespace Dark
             br.BaseStream.Position = map.header.indexOffset;
             byte[] endOfTheMap = br.ReadBytes((int)(br.BaseStream.Length - br.BaseStream.Position));
 
-            br.BaseStream.Position = map.tags.tagsList[map.tags.selectedIndex].MetaOffset + 68;
-            int chunkCount = br.ReadInt32();
-            br.ReadInt32();
-
+            // Every raw chunk of the tag is written once, before the index.
             bw.BaseStream.Position = map.header.indexOffset;
-            for (int i = 0; i < chunkCount; i++)
+            for (int chnkI = 0; chnkI < map.rawData.rdh.rawChunks.Count; chnkI++)
             {
-                for (int chnkI = 0; chnkI < map.rawData.rdh.rawChunks.Count; chnkI++)
+                rawBr.BaseStream.Position = map.rawData.rdh.rawChunks[chnkI].Offset;
+                map.rawData.rdh.rawChunks[chnkI].Offset = (int)bw.BaseStream.Position;
+                bw.Write(rawBr.ReadBytes(map.rawData.rdh.rawChunks[chnkI].Size));
+                byte[] padding = new byte[(512 - map.rawData.rdh.rawChunks[chnkI].Size % 512)];
+                if (padding.Length != 512)
                 {
-                    rawBr.BaseStream.Position = map.rawData.rdh.rawChunks[chnkI].Offset;
-                    map.rawData.rdh.rawChunks[chnkI].Offset = (int)bw.BaseStream.Position;
-                    bw.Write(rawBr.ReadBytes(map.rawData.rdh.rawChunks[chnkI].Size));
-                    byte[] padding = new byte[(512 - map.rawData.rdh.rawChunks[chnkI].Size % 512)];
-                    if (padding.Length != 512)
-                    {
-                        bw.Write(padding);
-                    }
+                    bw.Write(padding);
                 }
             }
             map.rawData.rdh.rawChunks[map.bitm.selectedChunkIndex].rawLocation = RawLocations.Internal;
@@ -590,13 +584,10 @@ namespace Dark
             map.index.primaryMagic -= run;
             map.index.offsetOfObjectIndex += run;
             map.index.secondaryMagic -= run;
-            for (int i = 0; i < chunkCount; i++)
+            for (int chnkI = 0; chnkI < map.rawData.rdh.rawChunks.Count; chnkI++)
             {
-                for (int chnkI = 0; chnkI < map.rawData.rdh.rawChunks.Count; chnkI++)
-                {
-                    bw.BaseStream.Position = map.rawData.rdh.rawChunks[chnkI].PointerOffset += run;
-                    bw.Write(map.rawData.rdh.rawChunks[chnkI].Offset);
-                }
+                bw.BaseStream.Position = map.rawData.rdh.rawChunks[chnkI].PointerOffset += run;
+                bw.Write(map.rawData.rdh.rawChunks[chnkI].Offset);
             }
             for (int i = 0; i < map.tags.tagsList.Length; i++)
             {

@@ -82,9 +82,13 @@ namespace Dark
                 map.bitm.dds.ExtractDDS(map.bitm.BitmapInfoList[bitmapBox.SelectedIndex], sf.FileName);
         }
 
+        /// <summary>
+        /// Writes a DDS over the shown chunk, which must lie in this map: Internalize brings a
+        /// shared chunk in first.
+        /// </summary>
         void InjectDDS()
         {
-            if (chunkBox.SelectedIndex == -1)
+            if (chunkBox.SelectedIndex == -1 || SelectedBitmapData.rawChunks[map.bitm.selectedChunkIndex].rawLocation != RawLocations.Internal)
                 return;
             OpenFileDialog of = new OpenFileDialog();
             of.Filter = "DDS files (*.dds)|*.dds";

@@ -104,20 +104,34 @@ namespace Dark.Tests
         }
 
         [Fact]
-        public void InternalizedBitmapKeepsItsPixelsAndEveryTagItsMeta()
+        public void SharedBitmapsTakeNoDdsAndInternalizedKeepTheirPixelsAndEveryTagItsMeta()
         {
             TestMap testMap = new TestMap();
             testMap.Bitmaps[0].Shared = true;
+            testMap.Bitmaps.Add(new TestMap.Bitmap { Shared = true, Raw = TestMap.Pattern(8 * 8 * 4, 13) });
             MapForm mapForm = Open(testMap);
             byte[][] metas = new[] { 1, 5, 6 }.Select(i => ReadBytes(mapForm.map.path, testMap.MetaOffsets[i], testMap.MetaSizes[i])).ToArray();
             Select(mapForm, 4);
             Assert.Equal("8 x 8, A8R8G8B8, Shared", mapForm.bitmapLabel.Text);
-            Click(mapForm, "Bitmap", "Internalize");
 
+            // A DDS is not written over a chunk in the shared map: neither file changes.
+            string dds = MapPath("test.dds");
+            AnswerFileDialog(dds);
+            Click(mapForm, "Bitmap", "Extract DDS");
+            byte[] before = File.ReadAllBytes(mapForm.map.path), sharedBefore = File.ReadAllBytes(testMap.SharedPath);
+            using (AnswerFileDialog(dds))
+                Click(mapForm, "Bitmap", "Inject DDS");
+            Assert.Equal(before, File.ReadAllBytes(mapForm.map.path));
+            Assert.Equal(sharedBefore, File.ReadAllBytes(testMap.SharedPath));
+
+            Click(mapForm, "Bitmap", "Internalize");
             mapForm = Reopen(mapForm);
             Select(mapForm, 4);
             Assert.Equal("8 x 8, A8R8G8B8, Internal", mapForm.bitmapLabel.Text);
             Assert.Equal(testMap.Bitmaps[0].Raw, mapForm.map.rawData.rdh.rawChunks[0].MS.ToArray());
+            Assert.Equal(testMap.Bitmaps[1].Raw, mapForm.map.rawData.rdh.rawChunks[1].MS.ToArray());
+            Shown(mapForm, 1);
+            Assert.Equal("8 x 8, A8R8G8B8, Internal", mapForm.bitmapLabel.Text);
             Assert.Equal(testMap.IndexOffset, mapForm.map.rawData.rdh.rawChunks[0].Offset);
             Tag[] tags = mapForm.map.tags.tagsList;
             Assert.Equal(metas, new[] { 1, 5, 6 }.Select(i => ReadBytes(mapForm.map.path, tags[i].MetaOffset, tags[i].MetaSize)));

@@ -75,9 +75,9 @@ namespace Dark.Tests
 
         /// <summary>
         /// Acts on the next modal window once it is shown, other than one already answered, as a
-        /// user would.
+        /// user would. Disposing the returned timer stops waiting.
         /// </summary>
-        protected static void OnNextDialog(Action<Form> act, Form answered = null)
+        protected static Timer OnNextDialog(Action<Form> act, Form answered = null)
         {
             Timer timer = new Timer();
             timer.Interval = 200;
@@ -90,15 +90,16 @@ namespace Dark.Tests
                 act(dialog);
             };
             timer.Start();
+            return timer;
         }
 
         /// <summary>
         /// Answers the next file dialog with a path, typed as its file name, then the dialog after
         /// it, if any.
         /// </summary>
-        protected static void AnswerFileDialog(string path, Action<Form> then = null)
+        protected static Timer AnswerFileDialog(string path, Action<Form> then = null)
         {
-            OnNextDialog(form =>
+            return OnNextDialog(form =>
             {
                 // The file name is the topmost of the dialog's boxes under its file list.
                 form.Controls.OfType<ComboBox>().Where(box => box.GetType() == typeof(ComboBox)).OrderBy(box => box.Top).First().Text = path;
