@@ -486,11 +486,17 @@ namespace Dark
 
             differenceOfIndexOffset = ((int)bw.BaseStream.Position - map.header.indexOffset);
             // If the grown index still fits within indexSize, the extra 16 bytes do not move later
-            // data. The copy then skips the old last entry plus 16 bytes of slack.
+            // data. The copy then skips the old last entry plus 16 bytes of slack. Otherwise the
+            // index grows by the new entry and only the old last entry is skipped.
             if (differenceOfIndexOffset <= map.header.indexSize)
             {
                 addend -= 16;
                 we += se + 16 + 16;
+            }
+            else
+            {
+                we += se + 16;
+                map.header.indexSize += 16;
             }
 
             //da new meta

@@ -77,11 +77,15 @@ namespace Dark.Tests
             Assert.Equal(1234, mapForm.map.index.firstID);
         }
 
-        [Fact]
-        public void DuplicateAddsATagBeforeTheLastWithTheSameMeta()
+        [Theory]
+        [InlineData(true)]
+        [InlineData(false)]
+        public void DuplicateAddsATagBeforeTheLastWithTheSameMeta(bool indexPadded)
         {
-            TestMap testMap = new TestMap();
+            // Without room in the index, its new entry moves every meta.
+            TestMap testMap = new TestMap { IndexPadded = indexPadded };
             MapForm mapForm = Open(testMap);
+            byte[][] metas = Metas(mapForm);
             byte[] bitmap = ReadBytes(mapForm.map.path, testMap.MetaOffsets[4] + 76, 116);
             Select(mapForm, 4);
             ClickTool(mapForm, "Duplicate");
@@ -97,6 +101,7 @@ namespace Dark.Tests
             Assert.Equal("sound\\test", tags[7].Path);
             Assert.Equal(testMap.Idents[6] + 0x10001, tags[7].Ident);
             Assert.Equal(tags[7].Ident, ReadInt(mapForm.map.path, tags[0].MetaOffset + 756));
+            Assert.Equal(new[] { metas[1], metas[5] }, new[] { 1, 5 }.Select(i => Metas(mapForm)[i]));
             Select(mapForm, 7);
             Assert.Equal(testMap.SoundRaw[1], mapForm.map.rawData.rdh.rawChunks[1].Offset);
         }

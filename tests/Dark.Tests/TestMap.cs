@@ -37,6 +37,7 @@ namespace Dark.Tests
         public string[] StringIds = { "default", "test_string", "hello", "world" };
         public string[][] Unicode = new string[8][];
         public string SharedPath;
+        public bool IndexPadded = true;
 
         public int[] Idents = new int[Types.Length];
         public int[] MetaOffsets = new int[Types.Length];
@@ -205,8 +206,11 @@ namespace Dark.Tests
 
             // The index, then the metas in index order; sbsp and ltmp live in the bsp block.
             IndexOffset = pos;
-            // The index is padded to a 512 boundary, which leaves room for a duplicate's entry.
-            MetaStart = Align(IndexOffset + 32 + 16 * Types.Length);
+            // The index is padded to a 512 boundary, which leaves room for a duplicate's entry,
+            // unless IndexPadded is cleared.
+            MetaStart = IndexOffset + 32 + 16 * Types.Length;
+            if (IndexPadded)
+                MetaStart = Align(MetaStart);
             int indexSize = MetaStart - IndexOffset;
             int magic = SecondaryMagicConstant - MetaStart;
             MetaSizes = new[] { 768, 0x260, 0, 0, 76 + 116 * Bitmaps.Count, 44 + 92 * 2, 40 };
