@@ -258,8 +258,9 @@ namespace Dark
                         {
                             Ident iData = new Ident();
                             iData.Description = idn.Name;
-                            iData.Offset = idn.Offset;
-                            br.BaseStream.Position = map.tags.tagsList[map.tags.selectedIndex].MetaOffset + iData.Offset;
+                            // A lone ID is recorded at the word before it, as ManualScan does.
+                            iData.Offset = idn.Offset - 4;
+                            br.BaseStream.Position = map.tags.tagsList[map.tags.selectedIndex].MetaOffset + idn.Offset;
                             iData.ID = br.ReadInt32();
                             int tmpID = map.tags.FindTagIndexByID(iData.ID);
                             iData.Type = tmpID == -1 ? "" : map.tags.tagsList[tmpID].Type;
@@ -276,7 +277,7 @@ namespace Dark
                                     Ident iData = new Ident();
                                     iData.Description = idn.Name + " [" + j + "]";
                                     br.BaseStream.Position = idn.Parent.translation + ((j * idn.Parent.Size) + idn.Offset);
-                                    iData.Offset = br.BaseStream.Position - map.tags.tagsList[map.tags.selectedIndex].MetaOffset;
+                                    iData.Offset = br.BaseStream.Position - map.tags.tagsList[map.tags.selectedIndex].MetaOffset - 4;
                                     iData.ID = br.ReadInt32();
                                     int tmpID = map.tags.FindTagIndexByID(iData.ID);
                                     iData.Type = tmpID == -1 ? "" : map.tags.tagsList[tmpID].Type;
