@@ -101,7 +101,7 @@ namespace Dark.Tests
             Assert.Equal("sound\\test", tags[7].Path);
             Assert.Equal(testMap.Idents[6] + 0x10001, tags[7].Ident);
             Assert.Equal(tags[7].Ident, ReadInt(mapForm.map.path, tags[0].MetaOffset + 756));
-            Assert.Equal(new[] { metas[1], metas[5] }, new[] { 1, 5 }.Select(i => Metas(mapForm)[i]));
+            Assert.Equal(new[] { metas[1], metas[5] }, Metas(mapForm).Where((meta, i) => i == 1 || i == 5));
             Select(mapForm, 7);
             Assert.Equal(testMap.SoundRaw[1], mapForm.map.rawData.rdh.rawChunks[1].Offset);
         }
