@@ -283,10 +283,10 @@ namespace Dark
                         //If you found the parent that the loop is being modified, then update its stuffs
                         if (parentNode.Parent == this)
                         {
-                            // Nested reflexives are read relative to this block's chunk. Other
-                            // nodes use their direct parent's chunk, and they are skipped when
-                            // that parent is disabled.
-                            if (map.entReader.Nodes[i].NodeType == NodeType.Reflexive)
+                            // This block's own reflexives are read relative to its chunk. Other
+                            // nodes, deeper reflexives too, use their direct parent's chunk, and
+                            // they are skipped when that parent is disabled.
+                            if (map.entReader.Nodes[i].NodeType == NodeType.Reflexive && map.entReader.Nodes[i].Parent == this)
                             {
                                 map.entReader.Nodes[i].ReadValue(br, atmChunk);
                             }

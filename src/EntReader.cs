@@ -42,7 +42,7 @@ namespace Dark
                 return false;
             }
 
-            Reader = new XmlTextReader(new FileStream(entPath, FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite));
+            Reader = new XmlTextReader(new FileStream(entPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite));
 
             Reader.WhitespaceHandling = WhitespaceHandling.None;
 

@@ -57,8 +57,8 @@ namespace Dark
             else
             {
                 // With the full list loaded, the list position equals the string index, so the
-                // index is selected directly.
-                combobox.SelectedIndex = strIndex;
+                // index is selected directly, or nothing when it is outside the list.
+                combobox.SelectedIndex = strIndex >= 0 && strIndex < map.strings.stringsList.Length ? strIndex : -1;
             }
         }
         public override void SaveChanges(BinaryWriter bw, int seekOffset)
@@ -106,7 +106,7 @@ namespace Dark
             {
                 combobox.Items.Clear();
                 combobox.Items.AddRange(map.strings.stringsList);
-                combobox.SelectedIndex = strIndex;
+                combobox.SelectedIndex = strIndex >= 0 && strIndex < map.strings.stringsList.Length ? strIndex : -1;
                 // From here on list positions match string indexes, which ReadValue and the
                 // selection handler depend on.
                 combobox.Tag = "1";
@@ -114,9 +114,11 @@ namespace Dark
         }
         void combobox_SelectedIndexChanged(object sender, System.EventArgs e)
         {
-            // The list position is the string index; a position above short.MaxValue would wrap to
-            // a negative value when cast.
-            strIndex = (short)combobox.SelectedIndex;
+            // The list position is the string index once the full list is loaded; a position above
+            // short.MaxValue would wrap to a negative value when cast. No selection keeps the index
+            // that was read.
+            if (combobox.Tag != null && combobox.SelectedIndex != -1)
+                strIndex = (short)combobox.SelectedIndex;
         }
     }
 }

@@ -110,12 +110,14 @@ namespace Dark
             
             if (combobox.SelectedIndex == 0)
             {
-                // Writes the null class marker only when the map did not already hold one.
+                // Writes the null class marker only when the map did not already hold one;
+                // otherwise the class bytes in the map are kept.
                 if (!tagTypeInMapIsNull)
                 {
                     bw.Write(-1);
                     tagTypeInMapIsNull = true;
                 }
+                else bw.BaseStream.Position += 4;
             }
             else
             {
@@ -225,8 +227,9 @@ namespace Dark
         void combobox2_SelectedIndexChanged(object sender, EventArgs e)
         {
             tagPath = combobox2.SelectedItem.ToString();
-            // Index 0 is "Nulled Out", which is stored as ident -1.
-            ident = combobox2.SelectedIndex == 0 ? -1 : map.tags.tagsList[map.tags.FindTagIndexByTypeAndPath(tagType, tagPath)].Ident;
+            // "Nulled Out" is stored as ident -1. Before the full list is loaded, index 0 holds
+            // the current path instead.
+            ident = tagPath == "Nulled Out" ? -1 : map.tags.tagsList[map.tags.FindTagIndexByTypeAndPath(tagType, tagPath)].Ident;
         }
     }
 }
