@@ -38,7 +38,7 @@ namespace Dark
         /// </summary>
         public void LoadHalo2Palette()
         {
-            BinaryReader br = new BinaryReader(new FileStream(Application.StartupPath + "\\H2Palette.pal", FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite));
+            BinaryReader br = new BinaryReader(new FileStream(Application.StartupPath + "\\H2Palette.pal", FileMode.Open, FileAccess.Read, FileShare.ReadWrite));
             H2Palette = new RGBA_ByteColor[256];
             for (int i = 0; i < 256; i++)
             {
@@ -163,7 +163,7 @@ namespace Dark
                     {
                         byteArray = swizzler.Swizzle(byteArray, 0, bitmapInfo.Width, bitmapInfo.Height, -1, 16, true);
                     }
-                    width *= 2;
+                    width *= 4;
                     pixelFormat = PixelFormat.Format32bppArgb;
                     imgLength = (byteArray.Length / 2);
                     newBMFormatted = new byte[imgLength * 4];
@@ -208,10 +208,10 @@ namespace Dark
                     for (int i = 0; i < imgLength; i++)
                     {
                         int ii = (i * 2);
-                        newBMFormatted[ii] = byteArray[ii + 1];
-                        newBMFormatted[ii + 1] = byteArray[ii + 1];
-                        newBMFormatted[ii + 2] = byteArray[ii + 1];
-                        newBMFormatted[ii + 3] = byteArray[ii];
+                        newBMFormatted[ii * 2] = byteArray[ii + 1];
+                        newBMFormatted[ii * 2 + 1] = byteArray[ii + 1];
+                        newBMFormatted[ii * 2 + 2] = byteArray[ii + 1];
+                        newBMFormatted[ii * 2 + 3] = byteArray[ii];
                     }
                     byteArray = newBMFormatted;
                     break;
@@ -275,7 +275,12 @@ namespace Dark
             Marshal.FreeHGlobal(unmanagedPointer);
             unmanagedPointer = Marshal.AllocHGlobal(byteArray.Length);
             RtlMoveMemory(unmanagedPointer, byteArray, byteArray.Length);
-            return new Bitmap(bitmapInfo.Width, bitmapInfo.Height, width, pixelFormat, unmanagedPointer);
+            // The image is copied out of the unmanaged buffer, so the buffer can be freed.
+            Bitmap bitmap = new Bitmap(bitmapInfo.Width, bitmapInfo.Height, width, pixelFormat, unmanagedPointer);
+            Bitmap copy = bitmap.Clone(new Rectangle(0, 0, bitmap.Width, bitmap.Height), pixelFormat);
+            bitmap.Dispose();
+            Marshal.FreeHGlobal(unmanagedPointer);
+            return copy;
         }
 
         /// <summary>
@@ -354,10 +359,10 @@ namespace Dark
                     for (int i = 0; i < imgLength; i++)
                     {
                         int ii = (i * 2);
-                        newBMFormatted[ii] = byteArray[ii + 1];
-                        newBMFormatted[ii + 1] = byteArray[ii + 1];
-                        newBMFormatted[ii + 2] = byteArray[ii + 1];
-                        newBMFormatted[ii + 3] = byteArray[ii];
+                        newBMFormatted[ii * 2] = byteArray[ii + 1];
+                        newBMFormatted[ii * 2 + 1] = byteArray[ii + 1];
+                        newBMFormatted[ii * 2 + 2] = byteArray[ii + 1];
+                        newBMFormatted[ii * 2 + 3] = byteArray[ii];
                     }
                     byteArray = newBMFormatted;
                     break;
@@ -475,10 +480,10 @@ namespace Dark
                     for (int i = 0; i < (byteArray.Length / 4); i++)
                     {
                         int ii = (i * 2);
-                        newBMFormatted[ii + 1] = byteArray[ii];
-                        newBMFormatted[ii + 1] = byteArray[ii + 1];
-                        newBMFormatted[ii + 1] = byteArray[ii + 2];
-                        newBMFormatted[ii] = byteArray[ii + 3];
+                        newBMFormatted[ii + 1] = byteArray[ii * 2];
+                        newBMFormatted[ii + 1] = byteArray[ii * 2 + 1];
+                        newBMFormatted[ii + 1] = byteArray[ii * 2 + 2];
+                        newBMFormatted[ii] = byteArray[ii * 2 + 3];
                     }
                     byteArray = newBMFormatted;
                     if (bitmapInfo.Swizzled)
@@ -504,7 +509,7 @@ namespace Dark
                         byte nValue = 0;
                         float smallestDistance = float.MaxValue;
                         RGBA_ByteColor tempValue = new RGBA_ByteColor();
-                        for (byte z = 0; z < 255; z++)
+                        for (int z = 0; z < 256; z++)
                         {
                             tempValue.r = H2Palette[z].r;
                             tempValue.g = H2Palette[z].g;
@@ -515,7 +520,7 @@ namespace Dark
                                 ((oValue.b - tempValue.b) * (oValue.b - tempValue.b)));
                             if (d <= smallestDistance)
                             {
-                                nValue = z;
+                                nValue = (byte)z;
                                 smallestDistance = d;
                             }
                         }
@@ -632,12 +637,11 @@ namespace Dark
             mapOffset = br.BaseStream.Position;
             TagType = br.ReadBytes(4);
             Width = br.ReadUInt16();
+            // The width is padded to a multiple of 8; WidthRem keeps the padding for WriteInfo.
             WidthRem = (ushort)(8 - Width % 8);
             if (WidthRem != 8)
                 Width += WidthRem;
-            WidthRem = (ushort)(Width % 8);
-            if (WidthRem != 0)
-                Width += (ushort)(8 - WidthRem);
+            WidthRem = (ushort)(WidthRem % 8);
             Height = br.ReadUInt16();
             Depth = br.ReadUInt16();
             Type = br.ReadUInt16();

@@ -38,7 +38,7 @@ namespace Dark
                 iColor1 = SourceData[count + 3] << 8 | SourceData[count + 2];
 
                 // When color0 is not greater than color1, the block uses three colors plus a
-                // fourth entry. Here that fourth entry is set to color0 instead of transparent.
+                // fourth entry of transparent black.
                 bool twoBit = iColor0 <= iColor1;
 
                 ColourPalette[0] = il.short_to_rgba(iColor0);
@@ -50,7 +50,7 @@ namespace Dark
                 }
                 else
                 {
-                    temp = ColourPalette[0];
+                    temp = new ImageLib.RGBA_IntColor();
                     ColourPalette[2] = il.GradientColorsHalf(ColourPalette[0], ColourPalette[1]);
                     ColourPalette[3] = temp;
                 }
@@ -138,8 +138,8 @@ namespace Dark
                         // Read current color
                         colour = ColourPalette[code & 3];
                         code >>= 2;
-                        // Plug in alpha info
-                        colour.a = (iAlpha & 0xf) * 16;
+                        // Plug in alpha info: 4 bits scaled to 0-255, so 15 is opaque.
+                        colour.a = (iAlpha & 0xf) * 17;
                         iAlpha >>= 4;
 
                         // Set pixel data

@@ -47,9 +47,18 @@ namespace Dark.Tests
             testMap.Bitmaps.Add(new TestMap.Bitmap { Format = BitmapFormat.DXT1, Raw = dxt1 });
             testMap.Bitmaps.Add(new TestMap.Bitmap { Flags = 8, Raw = swizzled });
             testMap.Bitmaps.Add(new TestMap.Bitmap { Format = BitmapFormat.P8, Raw = Enumerable.Range(0, 64).Select(i => (byte)(i * 4)).ToArray() });
+            // DXT1 blocks of blue and red in three-colour mode, their second pixel transparent;
+            // opaque DXT2/3 blocks of red; A8Y8 and the unknown format, alpha then luminance.
+            byte[] threeColour = Enumerable.Repeat(new byte[] { 0x1F, 0x00, 0x00, 0xF8, 0x0C, 0, 0, 0 }, 4).SelectMany(block => block).ToArray();
+            byte[] dxt3 = Enumerable.Repeat(new byte[] { 255, 255, 255, 255, 255, 255, 255, 255, 0x00, 0xF8, 0x1F, 0x00, 0, 0, 0, 0 }, 4).SelectMany(block => block).ToArray();
+            byte[] alphaLuminance = TestMap.Pattern(8 * 8 * 2, 7);
+            testMap.Bitmaps.Add(new TestMap.Bitmap { Format = BitmapFormat.DXT1, Raw = threeColour });
+            testMap.Bitmaps.Add(new TestMap.Bitmap { Format = BitmapFormat.DXT2_3, Raw = dxt3 });
+            testMap.Bitmaps.Add(new TestMap.Bitmap { Format = BitmapFormat.A8Y8, Raw = alphaLuminance });
+            testMap.Bitmaps.Add(new TestMap.Bitmap { Format = BitmapFormat.Unknown, Raw = alphaLuminance });
             MapForm mapForm = Open(testMap);
             Select(mapForm, 4);
-            Assert.Equal(new[] { "0", "1", "2", "3" }, mapForm.bitmapBox.Items.Cast<string>());
+            Assert.Equal(Enumerable.Range(0, 8).Select(i => i.ToString()), mapForm.bitmapBox.Items.Cast<string>());
 
             Bitmap plain = Shown(mapForm, 0);
             Assert.Equal(new Size(8, 8), plain.Size);
@@ -68,6 +77,20 @@ namespace Dark.Tests
 
             // P8 is shown through the palette beside the program, a grayscale ramp.
             Assert.Equal(Color.FromArgb(255, 36, 36, 36).ToArgb(), Shown(mapForm, 3).GetPixel(1, 1).ToArgb());
+
+            Bitmap transparent = Shown(mapForm, 4);
+            Assert.Equal(Color.Blue.ToArgb(), transparent.GetPixel(0, 0).ToArgb());
+            Assert.Equal(0, transparent.GetPixel(1, 0).ToArgb());
+            Assert.Equal(Color.Red.ToArgb(), Shown(mapForm, 5).GetPixel(2, 2).ToArgb());
+            foreach (int bitmap in new[] { 6, 7 })
+            {
+                Bitmap shown = Shown(mapForm, bitmap);
+                for (int i = 0; i < 64; i++)
+                {
+                    byte y = alphaLuminance[i * 2 + 1];
+                    Assert.Equal(Color.FromArgb(alphaLuminance[i * 2], y, y, y).ToArgb(), shown.GetPixel(i % 8, i / 8).ToArgb());
+                }
+            }
         }
 
         [Fact]
@@ -101,6 +124,26 @@ namespace Dark.Tests
             Click(mapForm, "Bitmap", "Inject DDS");
             Assert.Equal("MessageBoxForm", refusal);
             Assert.Equal(extracted.Skip(128), ReadBytes(mapForm.map.path, testMap.Bitmaps[0].Offset, 256));
+        }
+
+        [Fact]
+        public void NarrowA8Y8BitmapIsExtractedAsColoursAndInjectedBackUnchanged()
+        {
+            TestMap testMap = new TestMap();
+            testMap.Bitmaps[0] = new TestMap.Bitmap { Width = 4, Format = BitmapFormat.A8Y8, Raw = TestMap.Pattern(4 * 8 * 2, 7) };
+            MapForm mapForm = Open(testMap);
+            Select(mapForm, 4);
+            string dds = MapPath("test.dds");
+            AnswerFileDialog(dds);
+            Click(mapForm, "Bitmap", "Extract DDS");
+            byte[] raw = testMap.Bitmaps[0].Raw;
+            byte[] colours = Enumerable.Range(0, 32).SelectMany(i => new[] { raw[i * 2 + 1], raw[i * 2 + 1], raw[i * 2 + 1], raw[i * 2] }).ToArray();
+            Assert.Equal(colours, File.ReadAllBytes(dds).Skip(128));
+
+            AnswerFileDialog(dds);
+            Click(mapForm, "Bitmap", "Inject DDS");
+            Assert.Equal(raw, ReadBytes(mapForm.map.path, testMap.Bitmaps[0].Offset, raw.Length));
+            Assert.Equal(new byte[] { 4, 0, 8, 0 }, ReadBytes(mapForm.map.path, testMap.MetaOffsets[4] + 76 + 4, 4));
         }
 
         [Fact]
