@@ -62,6 +62,7 @@ namespace Dark
                 if (extraPadding < 0)
                 {
                     MessageBox.Show("Invalid. Filesize is bigger than original", "", MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
+                    bw.Close();
                     return false;
                 }
 
@@ -290,8 +291,9 @@ namespace Dark
                         Flags += (int)DDSEnum.DDPF_FOURCC;
                         break;
                     case BitmapFormat.DXT4_5:
-                        // DXT4_5 is labelled with the "DXT4" FourCC.
-                        FourCC = "DXT4";
+                        // DXT4_5 is labelled with the "DXT5" FourCC, as DXT2_3 is with "DXT3":
+                        // its colours are not premultiplied by alpha.
+                        FourCC = "DXT5";
                         Flags += (int)DDSEnum.DDPF_FOURCC;
                         break;
                     default:

@@ -32,9 +32,9 @@ namespace Dark
             get { return map.header.head; }
             set 
             { 
-                // Values longer than the field's limit leave the header unchanged. Assigning to
-                // value in the else branch does not reach the caller.
-                if (value.Length <= 4) 
+                // Values of other than the field's four characters leave the header unchanged.
+                // Assigning to value in the else branch does not reach the caller.
+                if (value.Length == 4) 
                     map.header.head = value; 
                 else
                     value = map.header.head;
@@ -101,7 +101,8 @@ namespace Dark
             get { return map.header.origin; }
             set 
             { 
-                if (value.Length <= 256) 
+                // The field holds 256 bytes with the terminating zero.
+                if (value.Length < 256) 
                     map.header.origin = value; 
                 else
                     value = map.header.origin;
@@ -113,7 +114,8 @@ namespace Dark
             get { return map.header.buildDate; }
             set 
             { 
-                if (value.Length <= 32) 
+                // The field holds 32 bytes with the terminating zero.
+                if (value.Length < 32) 
                     map.header.buildDate = value; 
                 else
                     value = map.header.buildDate;
@@ -247,7 +249,7 @@ namespace Dark
             get { return map.header.foot; }
             set 
             { 
-                if (value.Length <= 4) 
+                if (value.Length == 4) 
                     map.header.foot = value; 
                 else
                     value = map.header.foot; 

@@ -63,6 +63,7 @@ namespace Dark
                                     rawChunks.Clear();
                                     Loaded = false;
                                     Globals.PerformExternalMapNotFoundError();
+                                    br.Close();
                                     return;
                                 }
                                 BinaryReader brr = new BinaryReader(raw);

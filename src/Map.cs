@@ -268,9 +268,9 @@ namespace Dark
                 int backupCacheMetaOff = br.ReadInt32();
                 backupCacheMetaOff -= this.index.secondaryMagic;
 
-                // Pointers inside the last tag's own meta are moved by its shift.
+                // Pointers inside the last tag's own meta, where it was, are moved by its shift.
                 if (backupCacheMetaOff >= backupLTMPmetaOffset &&
-                    backupCacheMetaOff <= backupLTMPMetaOffEnd)
+                    backupCacheMetaOff <= backupLTMPmetaOffset + backupLTMP.MetaSize)
                 {
                     bw.BaseStream.Position = i;
                     bw.Write(backupCacheMetaOff + metaAdjustValue + backupMTgL);

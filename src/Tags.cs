@@ -192,8 +192,11 @@ namespace Dark
                 // This is the change in path length: 20 to 23 chars gives 3, and a shorter path
                 // gives a negative value.
                 int fileTableAddends = tagsList[selectedIndex].Path.Length - tagsList[selectedIndex].PathLength;
-                // From here on PathLength matches the path now on disk.
+                // From here on PathLength matches the path now on disk, and the later paths'
+                // offsets match where they moved.
                 tagsList[selectedIndex].PathLength = tagsList[selectedIndex].Path.Length;
+                for (int i = selectedIndex + 1; i < tagsList.Length; i++)
+                    tagsList[i].PathOffset += fileTableAddends;
 
                 // The header field at 712 holds the file table size.
                 bw.BaseStream.Position = 712;
@@ -650,8 +653,9 @@ namespace Dark
             }
             if (lastindexaddend != 0)
             {
+                // The offset was set where the strange file strings were copied to.
                 bw.BaseStream.Position = 344;
-                bw.Write(map.header.strangeFileStringsOffset += lastindexaddend);
+                bw.Write(map.header.strangeFileStringsOffset);
 
                 #region fix bitmap paths
                 List<int> bitmapNumberKeys = new List<int>();
@@ -689,7 +693,8 @@ namespace Dark
 
                 #region write rawlocations
                 // This rewrites the raw meta offset at +8 of each index entry, stepping 16 bytes
-                // per entry and leaving sbsp and ltmp entries untouched.
+                // per entry and leaving sbsp and ltmp entries untouched, then the duplicate's and
+                // the moved last tag's.
                 bw.BaseStream.Position = map.index.offsetOfObjectIndex + 8;
                 for (int i = 0; i < tagsList.Length - 1; i++)
                 {
@@ -703,6 +708,8 @@ namespace Dark
                     }
                 }
                 bw.Write(newTag.RawMetaOffset += lastindexaddend);
+                bw.BaseStream.Position += 12;
+                bw.Write(tagsList[tagsListCount].RawMetaOffset += lastindexaddend);
                 #endregion
             }
             // The moved last tag receives the new ident. The field at +756 of tag 0's meta and

@@ -65,6 +65,7 @@ namespace Dark.Tests
         public void HeaderAndIndexFieldsAreSaved()
         {
             MapForm mapForm = Open(new TestMap());
+            SetProperty(mapForm.headerGrid, "Header", "hd");
             SetProperty(mapForm.headerGrid, "InternalName", "renamed");
             SetProperty(mapForm.headerGrid, "Checksum", 4321);
             Click(mapForm, "Header", "Save");
@@ -72,38 +73,49 @@ namespace Dark.Tests
             Click(mapForm, "Index", "Save");
 
             mapForm = Reopen(mapForm);
+            Assert.Equal(new object[] { "head", 8, File.ReadAllBytes(mapForm.map.path).Length }, new object[] { mapForm.map.header.head, mapForm.map.header.version, mapForm.map.header.filesize });
             Assert.Equal("renamed", mapForm.map.header.internalName);
             Assert.Equal(4321, mapForm.map.header.checksum);
             Assert.Equal(1234, mapForm.map.index.firstID);
         }
 
         [Theory]
-        [InlineData(true)]
-        [InlineData(false)]
-        public void DuplicateAddsATagBeforeTheLastWithTheSameMeta(bool indexPadded)
+        [InlineData(true, false)]
+        [InlineData(false, false)]
+        [InlineData(true, true)]
+        public void DuplicateAddsATagBeforeTheLastWithTheSameMeta(bool indexPadded, bool longPath)
         {
-            // Without room in the index, its new entry moves every meta.
+            // Without room in the index, its new entry moves every meta; a long path moves the
+            // tables after the file table by a block.
             TestMap testMap = new TestMap { IndexPadded = indexPadded };
+            if (longPath)
+                testMap.Paths[4] = "textures\\" + new string('t', 300);
+            string duplicate = testMap.Paths[4] + "2";
             MapForm mapForm = Open(testMap);
             byte[][] metas = Metas(mapForm);
             byte[] bitmap = ReadBytes(mapForm.map.path, testMap.MetaOffsets[4] + 76, 116);
             Select(mapForm, 4);
             ClickTool(mapForm, "Duplicate");
 
-            Assert.Contains("textures\\test2", mapForm.tagTree.Nodes[0].Nodes.Cast<TreeNode>().Select(node => node.Text));
+            Assert.Contains(duplicate, mapForm.tagTree.Nodes[0].Nodes.Cast<TreeNode>().Select(node => node.Text));
             mapForm = Reopen(mapForm);
             Tag[] tags = mapForm.map.tags.tagsList;
             Assert.Equal(8, tags.Length);
-            Assert.Equal("textures\\test2", tags[6].Path);
+            Assert.Equal(duplicate, tags[6].Path);
             Assert.Equal(testMap.Idents[6], tags[6].Ident);
             Assert.Equal(bitmap, ReadBytes(mapForm.map.path, tags[6].MetaOffset + 76, 116));
             Assert.Equal(tags[6].MetaOffset + 76, ReadInt(mapForm.map.path, tags[6].MetaOffset + 72) - mapForm.map.index.secondaryMagic);
             Assert.Equal("sound\\test", tags[7].Path);
             Assert.Equal(testMap.Idents[6] + 0x10001, tags[7].Ident);
             Assert.Equal(tags[7].Ident, ReadInt(mapForm.map.path, tags[0].MetaOffset + 756));
-            Assert.Equal(new[] { metas[1], metas[5] }, Metas(mapForm).Where((meta, i) => i == 1 || i == 5));
+            // Moved tables move the metas' pointers with them.
+            if (!longPath)
+                Assert.Equal(new[] { metas[1], metas[5] }, Metas(mapForm).Where((meta, i) => i == 1 || i == 5));
             Select(mapForm, 7);
             Assert.Equal(testMap.SoundRaw[1], mapForm.map.rawData.rdh.rawChunks[1].Offset);
+            Assert.Equal("strange file strings", System.Text.Encoding.ASCII.GetString(ReadBytes(mapForm.map.path, mapForm.map.header.strangeFileStringsOffset, 20)));
+            Select(mapForm, 0);
+            Assert.Equal(testMap.Unicode[0], ((UnicodeData)mapForm.map.rawData.rdh).langs[0].UniStrings.Select(s => s.uString));
         }
 
         [Fact]
