@@ -111,6 +111,8 @@ namespace Dark.Tests
             // Moved tables move the metas' pointers with them.
             if (!longPath)
                 Assert.Equal(new[] { metas[1], metas[5] }, Metas(mapForm).Where((meta, i) => i == 1 || i == 5));
+            Select(mapForm, 5);
+            Assert.Equal(testMap.ModeRaw, mapForm.map.rawData.rdh.rawChunks[0].Offset);
             Select(mapForm, 7);
             Assert.Equal(testMap.SoundRaw[1], mapForm.map.rawData.rdh.rawChunks[1].Offset);
             Assert.Equal("strange file strings", System.Text.Encoding.ASCII.GetString(ReadBytes(mapForm.map.path, mapForm.map.header.strangeFileStringsOffset, 20)));
