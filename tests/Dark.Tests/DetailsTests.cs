@@ -1,6 +1,7 @@
 using System.ComponentModel;
 using System.IO;
 using System.Linq;
+using System.Text;
 using System.Windows.Forms;
 using Xunit;
 
@@ -115,7 +116,7 @@ namespace Dark.Tests
             Assert.Equal(testMap.ModeRaw, mapForm.map.rawData.rdh.rawChunks[0].Offset);
             Select(mapForm, 7);
             Assert.Equal(testMap.SoundRaw[1], mapForm.map.rawData.rdh.rawChunks[1].Offset);
-            Assert.Equal("strange file strings", System.Text.Encoding.ASCII.GetString(ReadBytes(mapForm.map.path, mapForm.map.header.strangeFileStringsOffset, 20)));
+            Assert.Equal("strange file strings", Encoding.ASCII.GetString(ReadBytes(mapForm.map.path, mapForm.map.header.strangeFileStringsOffset, 20)));
             Select(mapForm, 0);
             Assert.Equal(testMap.Unicode[0], ((UnicodeData)mapForm.map.rawData.rdh).langs[0].UniStrings.Select(s => s.uString));
         }

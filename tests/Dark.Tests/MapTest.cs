@@ -13,6 +13,7 @@ namespace Dark.Tests
     {
         protected string dir;
         protected Form1 form1;
+        string plugin;
 
         public MapTest()
         {
@@ -34,6 +35,17 @@ namespace Dark.Tests
                 form1.Close();
             form1.Dispose();
             Directory.Delete(dir, true);
+            if (plugin != null)
+                File.Delete(plugin);
+        }
+
+        /// <summary>
+        /// Writes a plugin for the globals tag beside the program, removed after the test.
+        /// </summary>
+        protected void WriteMatgPlugin(string nodes)
+        {
+            plugin = Path.Combine(Application.StartupPath, "Plugins", "Ent", "matg.ent");
+            File.WriteAllText(plugin, "<plugin class=\"matg\">" + nodes + "</plugin>");
         }
 
         protected string MapPath(string name)

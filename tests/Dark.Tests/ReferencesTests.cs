@@ -78,29 +78,21 @@ namespace Dark.Tests
         [Fact]
         public void LoneIdFoundByPluginIsSwappedAtTheNodesOffset()
         {
-            string plugin = Path.Combine(Application.StartupPath, "Plugins", "Ent", "matg.ent");
-            File.WriteAllText(plugin, "<plugin class=\"matg\"><id name=\"Last tag\" offset=\"756\" visible=\"true\" /></plugin>");
-            try
-            {
-                TestMap testMap = new TestMap();
-                MapForm mapForm = Open(testMap);
-                Select(mapForm, 0);
-                Click(mapForm, "References", "Scan by plugin");
-                // Listed, as ManualScan lists a lone ID, at the word before it.
-                Assert.Equal(new[] { new[] { "Last tag", "752", "snd!", "sound\\test" } }, Rows(mapForm, 1));
-                mapForm.refsView.Items[0].Selected = true;
-                mapForm.swapTypeBox.SelectedItem = "bitm";
-                mapForm.swapPathBox.SelectedItem = "textures\\test";
-                Click(mapForm, "References", "Swap ident");
+            WriteMatgPlugin("<id name=\"Last tag\" offset=\"756\" visible=\"true\" />");
+            TestMap testMap = new TestMap();
+            MapForm mapForm = Open(testMap);
+            Select(mapForm, 0);
+            Click(mapForm, "References", "Scan by plugin");
+            // Listed, as ManualScan lists a lone ID, at the word before it.
+            Assert.Equal(new[] { new[] { "Last tag", "752", "snd!", "sound\\test" } }, Rows(mapForm, 1));
+            mapForm.refsView.Items[0].Selected = true;
+            mapForm.swapTypeBox.SelectedItem = "bitm";
+            mapForm.swapPathBox.SelectedItem = "textures\\test";
+            Click(mapForm, "References", "Swap ident");
 
-                int ident = testMap.MetaOffsets[0] + 756;
-                Assert.Equal(testMap.Idents[4], ReadInt(mapForm.map.path, ident));
-                Assert.Equal(0, ReadInt(mapForm.map.path, ident + 4));
-            }
-            finally
-            {
-                File.Delete(plugin);
-            }
+            int ident = testMap.MetaOffsets[0] + 756;
+            Assert.Equal(testMap.Idents[4], ReadInt(mapForm.map.path, ident));
+            Assert.Equal(0, ReadInt(mapForm.map.path, ident + 4));
         }
 
         [Fact]
