@@ -36,12 +36,10 @@ namespace Dark
         }
         public override void ReadValue(BinaryReader br, int seekOffset)
         {
-            int i;
             // A seekOffset of -1 means the position is relative to the selected tag's MetaOffset;
             // otherwise seekOffset is the base. Example: base 2048 and Offset 8 give position
             // 2056.
-            i = (seekOffset == -1 ? map.tags.tagsList[map.tags.selectedIndex].MetaOffset : seekOffset) + Offset;
-            br.BaseStream.Position = i;
+            br.BaseStream.Position = (seekOffset == -1 ? map.tags.tagsList[map.tags.selectedIndex].MetaOffset : seekOffset) + Offset;
             val = br.ReadSingle();
             // Tag holds the last valid text and is restored when an edit does not parse; it is set
             // before Text so the TextChanged handler always has a fallback.
@@ -50,9 +48,7 @@ namespace Dark
         }
         public override void SaveChanges(BinaryWriter bw, int seekOffset)
         {
-            int i;
-            i = (seekOffset == -1 ? map.tags.tagsList[map.tags.selectedIndex].MetaOffset : seekOffset) + Offset;
-            bw.BaseStream.Position = i;
+            bw.BaseStream.Position = (seekOffset == -1 ? map.tags.tagsList[map.tags.selectedIndex].MetaOffset : seekOffset) + Offset;
             bw.Write(val);
         }
         public override int DisplayControls(Panel pnl, int xpos, int ypos)
@@ -131,18 +127,14 @@ namespace Dark
         }
         public override void ReadValue(BinaryReader br, int seekOffset)
         {
-            int i;
-            i = (seekOffset == -1 ? map.tags.tagsList[map.tags.selectedIndex].MetaOffset : seekOffset) + Offset;
-            br.BaseStream.Position = i;
+            br.BaseStream.Position = (seekOffset == -1 ? map.tags.tagsList[map.tags.selectedIndex].MetaOffset : seekOffset) + Offset;
             val = br.ReadInt32();
             textbox.Tag = val.ToString();
             textbox.Text = val.ToString();
         }
         public override void SaveChanges(BinaryWriter bw, int seekOffset)
         {
-            int i;
-            i = (seekOffset == -1 ? map.tags.tagsList[map.tags.selectedIndex].MetaOffset : seekOffset) + Offset;
-            bw.BaseStream.Position = i;
+            bw.BaseStream.Position = (seekOffset == -1 ? map.tags.tagsList[map.tags.selectedIndex].MetaOffset : seekOffset) + Offset;
             bw.Write(val);
         }
         public override int DisplayControls(Panel pnl, int xpos, int ypos)
@@ -217,18 +209,14 @@ namespace Dark
         }
         public override void ReadValue(BinaryReader br, int seekOffset)
         {
-            int i;
-            i = (seekOffset == -1 ? map.tags.tagsList[map.tags.selectedIndex].MetaOffset : seekOffset) + Offset;
-            br.BaseStream.Position = i;
+            br.BaseStream.Position = (seekOffset == -1 ? map.tags.tagsList[map.tags.selectedIndex].MetaOffset : seekOffset) + Offset;
             val = br.ReadUInt32();
             textbox.Tag = val.ToString();
             textbox.Text = val.ToString();
         }
         public override void SaveChanges(BinaryWriter bw, int seekOffset)
         {
-            int i;
-            i = (seekOffset == -1 ? map.tags.tagsList[map.tags.selectedIndex].MetaOffset : seekOffset) + Offset;
-            bw.BaseStream.Position = i;
+            bw.BaseStream.Position = (seekOffset == -1 ? map.tags.tagsList[map.tags.selectedIndex].MetaOffset : seekOffset) + Offset;
             bw.Write(val);
         }
         public override int DisplayControls(Panel pnl, int xpos, int ypos)
@@ -300,18 +288,14 @@ namespace Dark
         }
         public override void ReadValue(BinaryReader br, int seekOffset)
         {
-            int i;
-            i = (seekOffset == -1 ? map.tags.tagsList[map.tags.selectedIndex].MetaOffset : seekOffset) + Offset;
-            br.BaseStream.Position = i;
+            br.BaseStream.Position = (seekOffset == -1 ? map.tags.tagsList[map.tags.selectedIndex].MetaOffset : seekOffset) + Offset;
             val = br.ReadInt16();
             textbox.Tag = val.ToString();
             textbox.Text = val.ToString();
         }
         public override void SaveChanges(BinaryWriter bw, int seekOffset)
         {
-            int i;
-            i = (seekOffset == -1 ? map.tags.tagsList[map.tags.selectedIndex].MetaOffset : seekOffset) + Offset;
-            bw.BaseStream.Position = i;
+            bw.BaseStream.Position = (seekOffset == -1 ? map.tags.tagsList[map.tags.selectedIndex].MetaOffset : seekOffset) + Offset;
             bw.Write(val);
         }
         public override int DisplayControls(Panel pnl, int xpos, int ypos)
@@ -385,18 +369,14 @@ namespace Dark
         }
         public override void ReadValue(BinaryReader br, int seekOffset)
         {
-            int i;
-            i = (seekOffset == -1 ? map.tags.tagsList[map.tags.selectedIndex].MetaOffset : seekOffset) + Offset;
-            br.BaseStream.Position = i;
+            br.BaseStream.Position = (seekOffset == -1 ? map.tags.tagsList[map.tags.selectedIndex].MetaOffset : seekOffset) + Offset;
             val = br.ReadUInt16();
             textbox.Tag = val.ToString();
             textbox.Text = val.ToString();
         }
         public override void SaveChanges(BinaryWriter bw, int seekOffset)
         {
-            int i;
-            i = (seekOffset == -1 ? map.tags.tagsList[map.tags.selectedIndex].MetaOffset : seekOffset) + Offset;
-            bw.BaseStream.Position = i;
+            bw.BaseStream.Position = (seekOffset == -1 ? map.tags.tagsList[map.tags.selectedIndex].MetaOffset : seekOffset) + Offset;
             bw.Write(val);
         }
         public override int DisplayControls(Panel pnl, int xpos, int ypos)
@@ -468,18 +448,14 @@ namespace Dark
         }
         public override void ReadValue(BinaryReader br, int seekOffset)
         {
-            int i;
-            i = (seekOffset == -1 ? map.tags.tagsList[map.tags.selectedIndex].MetaOffset : seekOffset) + Offset;
-            br.BaseStream.Position = i;
+            br.BaseStream.Position = (seekOffset == -1 ? map.tags.tagsList[map.tags.selectedIndex].MetaOffset : seekOffset) + Offset;
             val = br.ReadByte();
             textbox.Tag = val.ToString();
             textbox.Text = val.ToString();
         }
         public override void SaveChanges(BinaryWriter bw, int seekOffset)
         {
-            int i;
-            i = (seekOffset == -1 ? map.tags.tagsList[map.tags.selectedIndex].MetaOffset : seekOffset) + Offset;
-            bw.BaseStream.Position = i;
+            bw.BaseStream.Position = (seekOffset == -1 ? map.tags.tagsList[map.tags.selectedIndex].MetaOffset : seekOffset) + Offset;
             bw.Write(val);
         }
         public override int DisplayControls(Panel pnl, int xpos, int ypos)

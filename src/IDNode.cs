@@ -41,18 +41,16 @@ namespace Dark
         }
         public override void ReadValue(BinaryReader br, int seekOffset)
         {
-            int i;
             // A seekOffset of -1 means the field sits in the selected tag's own meta, so the tag's
             // MetaOffset is the base; any other value is an absolute base. Example: MetaOffset
             // 4096 and Offset 12 read from position 4108.
-            i = (seekOffset == -1 ? map.tags.tagsList[map.tags.selectedIndex].MetaOffset : seekOffset) + Offset;
-            br.BaseStream.Position = i;
+            br.BaseStream.Position = (seekOffset == -1 ? map.tags.tagsList[map.tags.selectedIndex].MetaOffset : seekOffset) + Offset;
             ident = br.ReadInt32();
             // The ident is resolved to a tag list entry so the type and path can be shown;
             // ReadValue assumes FindTagIndexByID returns an index that is valid in tagsList.
-            i = map.tags.FindTagIndexByID(ident);
-            tagType = map.tags.tagsList[i].Type;
-            tagPath = map.tags.tagsList[i].Path;
+            int index = map.tags.FindTagIndexByID(ident);
+            tagType = map.tags.tagsList[index].Type;
+            tagPath = map.tags.tagsList[index].Path;
             // An empty type list means DisplayControls has not filled the controls yet, so only
             // the fields are updated here.
             if (combobox.Items.Count != 0)
@@ -62,8 +60,7 @@ namespace Dark
                 // that type; the path is kept in temp beforehand so it can be selected again.
                 if (combobox.SelectedItem != null && combobox.SelectedItem.ToString() != tagType)
                 {
-                    string temp;
-                    temp = this.tagPath;
+                    string temp = this.tagPath;
                     combobox.SelectedIndex = combobox.FindString(tagType);
                     combobox2.SelectedIndex = combobox2.FindString(temp);
                 }
@@ -79,9 +76,7 @@ namespace Dark
         }
         public override void SaveChanges(BinaryWriter bw, int seekOffset)
         {
-            int i;
-            i = (seekOffset == -1 ? map.tags.tagsList[map.tags.selectedIndex].MetaOffset : seekOffset) + Offset;
-            bw.BaseStream.Position = i;
+            bw.BaseStream.Position = (seekOffset == -1 ? map.tags.tagsList[map.tags.selectedIndex].MetaOffset : seekOffset) + Offset;
             bw.Write(ident);
         }
         public override int DisplayControls(Panel pnl, int xpos, int ypos)

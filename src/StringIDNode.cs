@@ -37,9 +37,7 @@ namespace Dark
         }
         public override void ReadValue(BinaryReader br, int seekOffset)
         {
-            int i;
-            i = (seekOffset == -1 ? map.tags.tagsList[map.tags.selectedIndex].MetaOffset : seekOffset) + Offset;
-            br.BaseStream.Position = i;
+            br.BaseStream.Position = (seekOffset == -1 ? map.tags.tagsList[map.tags.selectedIndex].MetaOffset : seekOffset) + Offset;
             strIndex = br.ReadInt16();
 
             // Tag null means the full string list has not been loaded, so the list holds just the
@@ -63,9 +61,7 @@ namespace Dark
         }
         public override void SaveChanges(BinaryWriter bw, int seekOffset)
         {
-            int i;
-            i = (seekOffset == -1 ? map.tags.tagsList[map.tags.selectedIndex].MetaOffset : seekOffset) + Offset;
-            bw.BaseStream.Position = i;
+            bw.BaseStream.Position = (seekOffset == -1 ? map.tags.tagsList[map.tags.selectedIndex].MetaOffset : seekOffset) + Offset;
             bw.Write(strIndex);
         }
         public override int DisplayControls(Panel pnl, int xpos, int ypos)

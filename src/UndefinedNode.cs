@@ -36,9 +36,7 @@ namespace Dark
         }
         public override void ReadValue(BinaryReader br, int seekOffset)
         {
-            int i;
-            i = (seekOffset == -1 ? map.tags.tagsList[map.tags.selectedIndex].MetaOffset : seekOffset) + Offset;
-            br.BaseStream.Position = i;
+            br.BaseStream.Position = (seekOffset == -1 ? map.tags.tagsList[map.tags.selectedIndex].MetaOffset : seekOffset) + Offset;
             val = br.ReadSingle();
             // Tag keeps the last text that parsed, so invalid input can be reverted to it.
             textbox.Tag = val.ToString();
@@ -46,9 +44,7 @@ namespace Dark
         }
         public override void SaveChanges(BinaryWriter bw, int seekOffset)
         {
-            int i;
-            i = (seekOffset == -1 ? map.tags.tagsList[map.tags.selectedIndex].MetaOffset : seekOffset) + Offset;
-            bw.BaseStream.Position = i;
+            bw.BaseStream.Position = (seekOffset == -1 ? map.tags.tagsList[map.tags.selectedIndex].MetaOffset : seekOffset) + Offset;
             bw.Write(val);
         }
         public override int DisplayControls(Panel pnl, int xpos, int ypos)
