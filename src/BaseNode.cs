@@ -223,7 +223,7 @@ namespace Dark
             }
             //Add control to panel
             panel.Controls.Add(combobox);
-            combobox.Anchor = (AnchorStyles)((AnchorStyles.Top | AnchorStyles.Left) | AnchorStyles.Right);
+            combobox.Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right;
             yposPanel += combobox.Height + 12;
 
 
@@ -232,7 +232,7 @@ namespace Dark
             pnl.Controls.Add(panel);
             if (Parent != null)
             {
-                panel.Anchor = (AnchorStyles)((AnchorStyles.Top | AnchorStyles.Left) | AnchorStyles.Right);
+                panel.Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right;
             }
             else
             {

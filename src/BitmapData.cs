@@ -41,7 +41,7 @@ namespace Dark
                     // data is inside this map file.
                     map.rawData.ParseSPointer(ref newChunk.Offset, ref newChunk.rawLocation);
 
-                    if (newChunk.rawLocation == 0)
+                    if (newChunk.rawLocation == RawLocations.Internal)
                     {
                         binReader.BaseStream.Position = newChunk.Offset;
                         newChunk.MS = new MemoryStream(binReader.ReadBytes(newChunk.Size));

@@ -18,7 +18,6 @@ namespace Dark
         {
             ImageLib.RGBA_IntColor[] ColourPalette = new ImageLib.RGBA_IntColor[5];
             ImageLib.RGBA_IntColor colour;
-            ImageLib.RGBA_IntColor temp;
 
             int count = 0;
 
@@ -31,11 +30,8 @@ namespace Dark
             }
             for (int py = 0; py < width * height; py += 16)
             {
-                int iColor0;
-                int iColor1;
-
-                iColor0 = SourceData[count + 1] << 8 | SourceData[count];
-                iColor1 = SourceData[count + 3] << 8 | SourceData[count + 2];
+                int iColor0 = SourceData[count + 1] << 8 | SourceData[count];
+                int iColor1 = SourceData[count + 3] << 8 | SourceData[count + 2];
 
                 // When color0 is not greater than color1, the block uses three colors plus a
                 // fourth entry of transparent black.
@@ -50,13 +46,11 @@ namespace Dark
                 }
                 else
                 {
-                    temp = new ImageLib.RGBA_IntColor();
                     ColourPalette[2] = il.GradientColorsHalf(ColourPalette[0], ColourPalette[1]);
-                    ColourPalette[3] = temp;
+                    ColourPalette[3] = new ImageLib.RGBA_IntColor();
                 }
 
-                int iCode;
-                iCode = SourceData[count + 4] | SourceData[count + 5] << 8 | SourceData[count + 6] << 16 | SourceData[count + 7] << 24;
+                int iCode = SourceData[count + 4] | SourceData[count + 5] << 8 | SourceData[count + 6] << 16 | SourceData[count + 7] << 24;
                 
                 int pixnum = py / 16;
                 long widthIdx = pixnum % iColsPerGroup;
@@ -74,7 +68,6 @@ namespace Dark
                         // Pixel offset in the output: the tile origin plus the in-tile row and
                         // column, times 4 bytes.
                         long index = ((heightIdx * 4 + x) * width + widthIdx * 4 + y) * 4;
-                        il.rgba_to_int(colour);
                         bDecompBuffer[index] = Convert.ToByte(colour.b);       //blue
                         bDecompBuffer[index + 1] = Convert.ToByte(colour.g); //green
                         bDecompBuffer[index + 2] = Convert.ToByte(colour.r); //red
@@ -210,17 +203,14 @@ namespace Dark
                     iAlpha[7] = 255;
                 }
                 
-                int iAlphaL;
-                iAlphaL = (SourceData[py+2]) | (SourceData[py+3] << 8);
+                int iAlphaL = (SourceData[py+2]) | (SourceData[py+3] << 8);
                 // A long is used because 48 bits of index need more than an int. The lower 16 bits
                 // come from bytes 2-3 and the upper 32 bits from bytes 4-7.
-                long iAlphaH;
                 // The byte at py+7 shifted by 24 is an int expression, so a high bit there
                 // sign-extends before the widening to long.
-                iAlphaH = (SourceData[py + 4]) | (SourceData[py + 5] << 8) | (SourceData[py + 6] << 16) | (SourceData[py + 7] << 24);
+                long iAlphaH = (SourceData[py + 4]) | (SourceData[py + 5] << 8) | (SourceData[py + 6] << 16) | (SourceData[py + 7] << 24);
                 iAlphaH <<= 16;
-                long iAlphaCode;
-                iAlphaCode = iAlphaL | iAlphaH;
+                long iAlphaCode = iAlphaL | iAlphaH;
                 #endregion
 
                 int pixnum = py / 16;

@@ -33,11 +33,8 @@ namespace Dark
             set 
             { 
                 // Values of other than the field's four characters leave the header unchanged.
-                // Assigning to value in the else branch does not reach the caller.
                 if (value.Length == 4) 
                     map.header.head = value; 
-                else
-                    value = map.header.head;
             }
         }
         [Category("Misc"), Description("The map version, Halo2 maps are v8")]
@@ -104,8 +101,6 @@ namespace Dark
                 // The field holds 256 bytes with the terminating zero.
                 if (value.Length < 256) 
                     map.header.origin = value; 
-                else
-                    value = map.header.origin;
             }
         }
         [Category("Misc"), Description("Date of the map's final build")]
@@ -117,8 +112,6 @@ namespace Dark
                 // The field holds 32 bytes with the terminating zero.
                 if (value.Length < 32) 
                     map.header.buildDate = value; 
-                else
-                    value = map.header.buildDate;
             }
         }
         [Category("Map Type"), Description("An integer representing the type of map: 0=sp 1=mp 2=mm 3=shared 4=spshared")]
@@ -197,8 +190,6 @@ namespace Dark
             { 
                 if (value.Length <= 32) 
                     map.header.internalName = value; 
-                else
-                    value = map.header.internalName;
             }
         }
         [Category("Name"), Description("The scenario name of the map")]
@@ -209,8 +200,6 @@ namespace Dark
             {
                 if (value.Length <= 256) 
                     map.header.scenarioName = value; 
-                else
-                    value = map.header.scenarioName;
             }
         }
         [Category("File Table"), Description("The total amount of strings in the file table")]
@@ -251,8 +240,6 @@ namespace Dark
             { 
                 if (value.Length == 4) 
                     map.header.foot = value; 
-                else
-                    value = map.header.foot; 
             }
         }
         #endregion

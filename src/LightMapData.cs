@@ -48,7 +48,7 @@ namespace Dark
                             // Rewrites Offset and sets rawLocation, which decides whether the
                             // bytes come from this map or from a shared file.
                             map.rawData.ParseSPointer(ref rdc.Offset, ref rdc.rawLocation);
-                            if ((int)rdc.rawLocation == (int)RawLocations.Internal)
+                            if (rdc.rawLocation == RawLocations.Internal)
                             {
                                 br.BaseStream.Position = rdc.Offset;
                                 rdc.MS = new MemoryStream(br.ReadBytes(rdc.Size));

@@ -43,7 +43,7 @@ namespace Dark
             StartProgress(6);
             // The reader is shared by every section constructor and is closed only after all have
             // read.
-            BinaryReader br = new BinaryReader(new FileStream((string)this.path, FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite));
+            BinaryReader br = new BinaryReader(new FileStream(this.path, FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite));
 
             //Classes that needed to be instantiated
             UpdateProgress("Initializing...", 1);
@@ -117,7 +117,7 @@ namespace Dark
             bw.Write(afterFileTableIndxOffset);
             // New final index entry: the old last path's offset plus the new path length and its
             // null terminator.
-            bw.Write((int)(originalFileTableIndxOffset + tag.Path.Length + 1));
+            bw.Write(originalFileTableIndxOffset + tag.Path.Length + 1);
             bw.Write(afterOrigFileTableIndxofs);
 
             //Values for offsets required for tagItems
