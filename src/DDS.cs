@@ -17,7 +17,7 @@ namespace Dark
         {
             // Writes the DDS header first and then the decoded texel bytes, so the output is a
             // standard 128-byte header followed by pixel data for the selected chunk.
-            BinaryWriter br = new BinaryWriter(new FileStream(writePath, FileMode.Create, FileAccess.ReadWrite, FileShare.ReadWrite));
+            BinaryWriter bw = new BinaryWriter(new FileStream(writePath, FileMode.Create, FileAccess.ReadWrite, FileShare.ReadWrite));
             DDS_Header ddsH = new DDS_Header();
             byte[] bitmArray = map.rawData.rdh.rawChunks[map.bitm.selectedChunkIndex].MS.ToArray();
 
@@ -26,9 +26,9 @@ namespace Dark
             bitmArray = map.bitm.DecodeByteArray(bitmArray, inf, 0, 0);
 
             ddsH.Generate(ref inf);
-            ddsH.WriteStruct(ref br);
-            br.Write(bitmArray);
-            br.Close();
+            ddsH.WriteStruct(ref bw);
+            bw.Write(bitmArray);
+            bw.Close();
         }
 
         public bool InjectDDS(BitmapInfo inf, string readPath)
@@ -43,13 +43,13 @@ namespace Dark
                 // description), so only pixel data is re-encoded; header fields read above are not
                 // checked against the map's format.
                 br.BaseStream.Position = 0x80;
-                byte[] tempbyte = br.ReadBytes((int)br.BaseStream.Length - 0x80);
+                byte[] pixelData = br.ReadBytes((int)br.BaseStream.Length - 0x80);
 
                 br.Close();
 
 
                 //convertspecific
-                tempbyte = map.bitm.EncodeByteArray(tempbyte, inf, 0, 0);
+                pixelData = map.bitm.EncodeByteArray(pixelData, inf, 0, 0);
 
 
                 //Overwrite
@@ -58,7 +58,7 @@ namespace Dark
                 // The edited texture must fit in the original chunk's space because it is written
                 // in place; a smaller one is zero-padded so following data keeps its offsets.
                 // Example: Size 0x8000 and 0x6000 new bytes gives 0x2000 zero bytes.
-                int extraPadding = map.rawData.rdh.rawChunks[map.bitm.selectedChunkIndex].Size - tempbyte.Length;
+                int extraPadding = map.rawData.rdh.rawChunks[map.bitm.selectedChunkIndex].Size - pixelData.Length;
                 if (extraPadding < 0)
                 {
                     MessageBox.Show("Invalid. Filesize is bigger than original", "", MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
@@ -69,11 +69,11 @@ namespace Dark
                 // Writes over the chunk's existing bytes at its stored offset, so the offset and
                 // size of every other chunk stay valid.
                 bw.BaseStream.Position = map.rawData.rdh.rawChunks[map.bitm.selectedChunkIndex].Offset;
-                bw.Write(tempbyte);
+                bw.Write(pixelData);
 
                 // Keeps the cached chunk in step with the file so a later export returns the
                 // injected data without reloading.
-                map.rawData.rdh.rawChunks[map.bitm.selectedChunkIndex].MS = new MemoryStream(tempbyte);
+                map.rawData.rdh.rawChunks[map.bitm.selectedChunkIndex].MS = new MemoryStream(pixelData);
 
                 if (extraPadding > 0)
                 {
@@ -110,10 +110,10 @@ namespace Dark
                 dds_SurfaceDesc.ReadStruct(ref br);
             }
 
-            public void WriteStruct(ref BinaryWriter br)
+            public void WriteStruct(ref BinaryWriter bw)
             {
-                br.Write(Magic.ToCharArray());
-                dds_SurfaceDesc.WriteStruct(ref br);
+                bw.Write(Magic.ToCharArray());
+                dds_SurfaceDesc.WriteStruct(ref bw);
             }
 
             public void Generate(ref BitmapInfo bi)
@@ -207,25 +207,25 @@ namespace Dark
                 height = bi.Height;
                 width = bi.Width;
 
-                int temp1 = 0;
+                int bitsPerPixel = 0;
                 switch (bi.bitmFormat)
                 {
                     case BitmapFormat.R5G6B5:
                     case BitmapFormat.A1R5G5B5:
                     case BitmapFormat.A4R4G4B4:
-                        temp1 = 16;
+                        bitsPerPixel = 16;
                         break;
                     case BitmapFormat.X8R8G8B8:
                     case BitmapFormat.A8R8G8B8:
                     case BitmapFormat.P8:
-                        temp1 = 32;
+                        bitsPerPixel = 32;
                         break;
                 }
 
-                    // Bytes per row: width times bytes per pixel. Example: width 256 at 32 bits
-                    // gives 1024. DXT formats leave temp1 at 0, so the value is 0 for them.
-                    PitchOrLinearSize = bi.Width * (temp1 / 8);
-                
+                // Bytes per row: width times bytes per pixel. Example: width 256 at 32 bits
+                // gives 1024. DXT formats leave bitsPerPixel at 0, so the value is 0 for them.
+                PitchOrLinearSize = bi.Width * (bitsPerPixel / 8);
+
                 depth = 0;
                 MipMapCount = bi.MipMapCount;
 
@@ -401,11 +401,11 @@ namespace Dark
                 bw.Write(0);
             }
 
-            public void Generate(ref BitmapInfo b2)
+            public void Generate(ref BitmapInfo bi)
             {
                 caps1 += (int)DDSEnum.DDSCAPS_TEXTURE;
 
-                if (b2.MipMapCount > 0)
+                if (bi.MipMapCount > 0)
                 {
                     caps1 += (int)DDSEnum.DDSCAPS_MIPMAP;
                 }

@@ -60,22 +60,22 @@ namespace Dark
         /// </summary>
         public void WriteIndex()
         {
-            BinaryWriter br = new BinaryWriter(new FileStream(map.path, FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite));
+            BinaryWriter bw = new BinaryWriter(new FileStream(map.path, FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite));
 
-            br.BaseStream.Position = map.header.indexOffset;
-            br.Write(primaryMagicConstant);
-            br.BaseStream.Position += 4;
-            br.Write(objectIndexPointer);
-            br.Write(scnrID);
-            br.Write(firstID);
-            br.BaseStream.Position += 4;
-            br.Write(objectCount);
-            br.Write(map.Reverse(tags).ToCharArray());
+            bw.BaseStream.Position = map.header.indexOffset;
+            bw.Write(primaryMagicConstant);
+            bw.BaseStream.Position += 4;
+            bw.Write(objectIndexPointer);
+            bw.Write(scnrID);
+            bw.Write(firstID);
+            bw.BaseStream.Position += 4;
+            bw.Write(objectCount);
+            bw.Write(map.Reverse(tags).ToCharArray());
 
-            br.BaseStream.Position = offsetOfObjectIndex + 8;
-            br.Write(secondaryMagicConstant);
+            bw.BaseStream.Position = offsetOfObjectIndex + 8;
+            bw.Write(secondaryMagicConstant);
 
-            br.Close();
+            bw.Close();
         }
     }
 }

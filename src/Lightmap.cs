@@ -25,19 +25,19 @@ namespace Dark
         /// </summary>
         public void WritePalettes(string path)
         {
-            BinaryWriter br = new BinaryWriter(new FileStream(path, FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite));
-            br.BaseStream.Position = PalettesOffset;
+            BinaryWriter bw = new BinaryWriter(new FileStream(path, FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite));
+            bw.BaseStream.Position = PalettesOffset;
             foreach (PaletteColor[] pc in Palettes)
             {
                 for (int i = 0; i < 256; i++)
                 {
-                    br.Write((byte)pc[i].r);
-                    br.Write((byte)pc[i].g);
-                    br.Write((byte)pc[i].b);
-                    br.Write((byte)pc[i].a);
+                    bw.Write((byte)pc[i].r);
+                    bw.Write((byte)pc[i].g);
+                    bw.Write((byte)pc[i].b);
+                    bw.Write((byte)pc[i].a);
                 }
             }
-            br.Close();
+            bw.Close();
         }
     }
 }

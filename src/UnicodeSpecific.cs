@@ -92,7 +92,7 @@ namespace Dark
                 bw.Write(newUnicodeArray);
                 bw.Write(afterOldString);
 
-                long tempPos = bw.BaseStream.Position;
+                long afterTablePosition = bw.BaseStream.Position;
                 
                 // A positive value means the string grew; a negative value means it shrank.
                 int byteDif = newUnicodeArray.Length - ud.langs[langIndx].UniStrings[strIndx].Length;
@@ -109,7 +109,7 @@ namespace Dark
                 // Pads the table to the next 0x200 boundary. For example, a tableSize of 0x3F0
                 // needs 0x10 bytes, and an exact multiple gives 0x200, which becomes 0.
                 int requiredPadding = 0x200 - (ud.langs[langIndx].tableSize % 0x200);
-                bw.BaseStream.Position = tempPos;
+                bw.BaseStream.Position = afterTablePosition;
                 if (requiredPadding == 0x200)
                 {
                     requiredPadding = 0;
@@ -151,12 +151,12 @@ namespace Dark
                     map.index.offsetOfObjectIndex += byteDif;
                     map.index.secondaryMagic -= byteDif;
 
-                    int temp = map.tags.tagsList[0].MetaOffset + 400 + byteDif;
+                    int languageRecords = map.tags.tagsList[0].MetaOffset + 400 + byteDif;
 
-                    // Only languages after the edited one move; eight entries are assumed.
-                    for (int i = langIndx + 1; i < 8; i++)
+                    // Only languages after the edited one move.
+                    for (int i = langIndx + 1; i < ud.langs.Length; i++)
                     {
-                        bw.BaseStream.Position = temp + 28 * i + 8;
+                        bw.BaseStream.Position = languageRecords + 28 * i + 8;
                         ud.langs[i].indexPointerOffset = bw.BaseStream.Position;
                         bw.Write(ud.langs[i].indexOffset += byteDif);
                         bw.Write(ud.langs[i].tableOffset += byteDif);
@@ -181,8 +181,8 @@ namespace Dark
                         {
                             for (int k = 0; k < 6; k++)
                             {
-                                int temp2 = chunkPointer + j * 116 + 28 + k * 4;
-                                br.BaseStream.Position = temp2;
+                                int pointerOffset = chunkPointer + j * 116 + 28 + k * 4;
+                                br.BaseStream.Position = pointerOffset;
                                 int dePointer = br.ReadInt32();
                                 if (dePointer == -1)
                                 {
@@ -194,7 +194,7 @@ namespace Dark
                                 // locations stays where it is.
                                 if (rl == RawLocations.Internal)
                                 {
-                                    bw.BaseStream.Position = temp2;
+                                    bw.BaseStream.Position = pointerOffset;
                                     bw.Write(dePointer + byteDif);
                                 }
                             }
