@@ -91,11 +91,11 @@ namespace Dark
             FileStream fs = new FileStream(this.path, FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite);
             BinaryWriter bw = new BinaryWriter(fs);
             BinaryReader br = new BinaryReader(fs);
-            Tag backupLTMP = this.tags.tagsList[this.tags.tagsList.Length - 1];
+            Tag lastTag = this.tags.tagsList[this.tags.tagsList.Length - 1];
             // The new tag takes the last tag's ident, and that tag moves on by 65537 (0x10001),
             // which adds one to both 16-bit halves.
-            tag.Ident = backupLTMP.Ident;
-            backupLTMP.Ident += 65537;
+            tag.Ident = lastTag.Ident;
+            lastTag.Ident += 65537;
 
             br.BaseStream.Position = this.header.fileTableIndexOffset;
             // The file table index (one int per path) and everything after it are buffered before
@@ -108,12 +108,12 @@ namespace Dark
             byte[] afterOrigFileTableIndxofs = br.ReadBytes((int)(br.BaseStream.Length - br.BaseStream.Position));
 
             br.BaseStream.Position = this.header.fileTableOffset + originalFileTableIndxOffset;
-            byte[] afterImortantFilePath = br.ReadBytes(this.header.fileTableIndexOffset - (int)br.BaseStream.Position);
+            byte[] afterImportantFilePath = br.ReadBytes(this.header.fileTableIndexOffset - (int)br.BaseStream.Position);
 
             bw.BaseStream.Position = this.header.fileTableOffset + originalFileTableIndxOffset;
             bw.Write(tag.Path.ToCharArray());
             bw.Write((byte)0x0);
-            bw.Write(afterImortantFilePath);
+            bw.Write(afterImportantFilePath);
             bw.Write(afterFileTableIndxOffset);
             // New final index entry: the old last path's offset plus the new path length and its
             // null terminator.
@@ -181,13 +181,13 @@ namespace Dark
             bw.BaseStream.Position = ObjectIndexStartingOffset;
             bw.Write(Reverse(tag.Type).ToCharArray());
             bw.Write(tag.Ident);
-            tag.RawMetaOffset = backupLTMP.RawMetaOffset;
+            tag.RawMetaOffset = lastTag.RawMetaOffset;
             bw.Write(tag.RawMetaOffset);
             bw.Write(tag.MetaSize);
 
             // Offset of the moved last entry's ident field (after its 4-byte type) for rewriting
             // below.
-            int backupLTMPidentOffset = (int)bw.BaseStream.Position + 4;
+            int lastTagIdentOffset = (int)bw.BaseStream.Position + 4;
 
             bw.Write(afterFileTableIndxOffset);
 
@@ -195,21 +195,21 @@ namespace Dark
             sizeIncrease += 16;
 
             //do this now or it'll mess with the metaOffsetsthemselves (index metaoffset)
-            int backupMTgL = this.index.secondaryMagicConstant - this.header.metaStart;
+            int newSecondaryMagic = this.index.secondaryMagicConstant - this.header.metaStart;
             // Every meta has moved by sizeIncrease, so the secondary magic drops by it, as it does
             // wherever data before the meta moves.
-            this.index.secondaryMagic = backupMTgL;
+            this.index.secondaryMagic = newSecondaryMagic;
             int backupsizeIncreaseTagsMetaOffStart = tag.MetaOffset + sizeIncrease;
             // The new tag's meta goes where the last tag's meta used to be, and the last tag moves
             // up by the new meta size.
-            tag.MetaOffset = tag.RawMetaOffset - backupMTgL;
-            int backupLTMPmetaOffset = backupLTMP.MetaOffset + sizeIncrease;
-            backupLTMP.MetaOffset = tag.MetaOffset + tag.MetaSize;
-            backupLTMP.RawMetaOffset = backupLTMP.MetaOffset + backupMTgL;
+            tag.MetaOffset = tag.RawMetaOffset - newSecondaryMagic;
+            int lastTagOldMetaOffset = lastTag.MetaOffset + sizeIncrease;
+            lastTag.MetaOffset = tag.MetaOffset + tag.MetaSize;
+            lastTag.RawMetaOffset = lastTag.MetaOffset + newSecondaryMagic;
 
-            bw.BaseStream.Position = backupLTMPidentOffset;
-            bw.Write(backupLTMP.Ident);
-            bw.Write(backupLTMP.RawMetaOffset);
+            bw.BaseStream.Position = lastTagIdentOffset;
+            bw.Write(lastTag.Ident);
+            bw.Write(lastTag.RawMetaOffset);
 
             this.index.objectCount += 1;
             bw.BaseStream.Position = this.header.indexOffset + 24;
@@ -239,14 +239,14 @@ namespace Dark
                     backupCacheMetaOff <= (backupsizeIncreaseTagsMetaOffStart + tag.MetaSize))
                 {
                     bw.BaseStream.Position = tag.MetaOffset + i;
-                    bw.Write(backupCacheMetaOff + metaAdjustValue + backupMTgL);
+                    bw.Write(backupCacheMetaOff + metaAdjustValue + newSecondaryMagic);
                 }
             }
 
-            int backupLTMPMetaOffEnd = backupLTMP.MetaOffset + backupLTMP.MetaSize;
-            metaAdjustValue = backupLTMP.MetaOffset - backupLTMPmetaOffset;
+            int lastTagMetaEnd = lastTag.MetaOffset + lastTag.MetaSize;
+            metaAdjustValue = lastTag.MetaOffset - lastTagOldMetaOffset;
 
-            for (int i = backupLTMP.MetaOffset; i < backupLTMPMetaOffEnd; i += 4)
+            for (int i = lastTag.MetaOffset; i < lastTagMetaEnd; i += 4)
             {
                 br.BaseStream.Position = i;
                 string tagType = "";
@@ -260,7 +260,7 @@ namespace Dark
                 if (tagType != tag.Type && backupCacheId == tag.Ident)
                 {
                     bw.BaseStream.Position = i + 4;
-                    bw.Write(backupLTMP.Ident);
+                    bw.Write(lastTag.Ident);
                     continue;
                 }
 
@@ -269,11 +269,11 @@ namespace Dark
                 backupCacheMetaOff -= this.index.secondaryMagic;
 
                 // Pointers inside the last tag's own meta, where it was, are moved by its shift.
-                if (backupCacheMetaOff >= backupLTMPmetaOffset &&
-                    backupCacheMetaOff <= backupLTMPmetaOffset + backupLTMP.MetaSize)
+                if (backupCacheMetaOff >= lastTagOldMetaOffset &&
+                    backupCacheMetaOff <= lastTagOldMetaOffset + lastTag.MetaSize)
                 {
                     bw.BaseStream.Position = i;
-                    bw.Write(backupCacheMetaOff + metaAdjustValue + backupMTgL);
+                    bw.Write(backupCacheMetaOff + metaAdjustValue + newSecondaryMagic);
                 }
             }
 
@@ -293,7 +293,7 @@ namespace Dark
                 if (this.tags.tagsList[i].Type != "bitm")
                     continue;
                 // The last tag's meta moved on past the new tag's meta as well.
-                br.BaseStream.Position = (i == this.tags.tagsList.Length - 1 ? backupLTMP.MetaOffset : this.tags.tagsList[i].MetaOffset + sizeIncrease) + 68;
+                br.BaseStream.Position = (i == this.tags.tagsList.Length - 1 ? lastTag.MetaOffset : this.tags.tagsList[i].MetaOffset + sizeIncrease) + 68;
                 int count = br.ReadInt32();
                 int paddress = br.ReadInt32() - this.index.secondaryMagic;
                 for (int ii = 0; ii < count; ii++)

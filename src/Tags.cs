@@ -168,7 +168,7 @@ namespace Dark
             {
                 BinaryReader br = new BinaryReader(bw.BaseStream);
 
-                byte[] tags = new byte[0];
+                byte[] pathIndexToEnd = new byte[0];
                 byte[] postFilePath = new byte[0];
                 //read the tagsList which are after the branch path
                 br.BaseStream.Position = tagsList[selectedIndex].PathOffset + tagsList[selectedIndex].PathLength;
@@ -178,11 +178,11 @@ namespace Dark
                 postFilePath = br.ReadBytes((map.header.fileTableOffset + map.header.fileTableSize) - (int)br.BaseStream.Position);
 
                 //readthetagsoffset
-                int obitsOffset = map.header.fileTableIndexOffset - (int)br.BaseStream.Position;
+                int oldIndexGap = map.header.fileTableIndexOffset - (int)br.BaseStream.Position;
                 // This reads everything from the path index to the end of the file. Once the table
                 // grows it is rewritten after the new padding.
                 br.BaseStream.Position = map.header.fileTableIndexOffset;
-                tags = br.ReadBytes((int)(br.BaseStream.Length - br.BaseStream.Position));
+                pathIndexToEnd = br.ReadBytes((int)(br.BaseStream.Length - br.BaseStream.Position));
                 // The new path is followed by the saved tail, so every later path moves by the
                 // change in length.
                 bw.BaseStream.Position = tagsList[selectedIndex].PathOffset;
@@ -210,20 +210,20 @@ namespace Dark
                 {
                     map.header.fileTableIndexOffset = (int)bw.BaseStream.Position;
                     fileTablePaddingOffset = 0;
-                    bw.Write(tags);
+                    bw.Write(pathIndexToEnd);
                 }
                 else
                 {
                     byte[] padding = new byte[fileTablePaddingOffset];
                     bw.Write(padding);
                     map.header.fileTableIndexOffset = (int)bw.BaseStream.Position;
-                    bw.Write(tags);
+                    bw.Write(pathIndexToEnd);
                 }
                 // The net shift of everything after the file table is the path growth plus the new
-                // padding, minus the old gap. That gap (obitsOffset) is measured from the end of
+                // padding, minus the old gap. That gap (oldIndexGap) is measured from the end of
                 // the old table data to the old index offset.
                 fileTableAddends += fileTablePaddingOffset;
-                fileTableAddends -= obitsOffset;
+                fileTableAddends -= oldIndexGap;
 
                 //write fileTableIndex
                 bw.BaseStream.Position = 716;
@@ -236,13 +236,13 @@ namespace Dark
                     // stream sits on entry selectedIndex + 1, so the writes below rewrite every
                     // later entry.
                     br.BaseStream.Position = map.header.fileTableIndexOffset + selectedIndex * 4;
-                    int cacheNumber = br.ReadInt32();
+                    int pathOffset = br.ReadInt32();
                     for (int i = selectedIndex; i < tagsList.Length - 1; i++)
                     {
                         // Each next offset is the previous one plus the path length plus its 0
                         // terminator: offset 10 with length 12 gives 23.
-                        cacheNumber += tagsList[i].PathLength + 1;
-                        bw.Write(cacheNumber);
+                        pathOffset += tagsList[i].PathLength + 1;
+                        bw.Write(pathOffset);
                     }
                 }
                 // With no net shift, nothing past the path index has moved, so no pointers need
@@ -358,7 +358,7 @@ namespace Dark
 
             // This is the index of the last tag. The duplicate is placed in this slot and the last
             // tag moves one slot down, both on disk and in tagsList.
-            int tagsListCount = tagsList.Length - 1;
+            int lastTagIndex = tagsList.Length - 1;
             Tag selectedTag = map.tags.tagsList[map.tags.selectedIndex];
             Tag newTag = new Tag();
 
@@ -373,27 +373,27 @@ namespace Dark
             // Tag 0's meta holds at +408 the file offset of the table that follows the path index.
             int offsetOfSecondTable = br.ReadInt32();
             br.BaseStream.Position = map.header.fileTableIndexOffset;
-            // indexSize is the file offset where fileTableIndex starts, so any file offset minus
-            // indexSize indexes into that buffer.
-            int indexSize = (int)br.BaseStream.Position;
-            byte[] fileTableIndex = br.ReadBytes((int)br.BaseStream.Length - indexSize);
+            // fileTableIndexStart is the file offset where fileTableIndex starts, so any file
+            // offset minus fileTableIndexStart indexes into that buffer.
+            int fileTableIndexStart = (int)br.BaseStream.Position;
+            byte[] fileTableIndex = br.ReadBytes((int)br.BaseStream.Length - fileTableIndexStart);
 
             // This is the old gap between the end of the last path, terminator included, and the
             // path index.
             int differenceOfIndexOffset = map.header.fileTableIndexOffset -
-                (tagsList[tagsListCount].PathOffset + tagsList[tagsListCount].PathLength + 1);
+                (tagsList[lastTagIndex].PathOffset + tagsList[lastTagIndex].PathLength + 1);
 
             // The new path is written where the last path began, and the last path follows it.
             // That keeps the existing index entry for the last slot valid for the new tag.
-            bw.BaseStream.Position = tagsList[tagsListCount].PathOffset;
+            bw.BaseStream.Position = tagsList[lastTagIndex].PathOffset;
             newTag.Type = selectedTag.Type;
             newTag.Path = selectedTag.Path;
             //make the new path not the same if the path already exists
-            int fileNameRenameNumbar = 2;
+            int fileNameRenameNumber = 2;
             // Numbers 2, 3, ... are appended until the type and path pair is unique, for example
             // "a\b" becomes "a\b2".
             while (FindTagIndexByTypeAndPath(newTag.Type, newTag.Path) != -1)
-                newTag.Path = selectedTag.Path + fileNameRenameNumbar++;
+                newTag.Path = selectedTag.Path + fileNameRenameNumber++;
 
             newTag.PathLength = newTag.Path.Length;
             newTag.PathOffset = (int)bw.BaseStream.Position;
@@ -403,8 +403,8 @@ namespace Dark
             // This is the relocated last path's offset relative to the file table. It becomes the
             // extra final index entry written below.
             int lastPathIndexOffset = (int)bw.BaseStream.Position - map.header.fileTableOffset;
-            tagsList[tagsListCount].PathOffset = (int)bw.BaseStream.Position;
-            bw.Write(tagsList[tagsListCount].Path.ToCharArray());
+            tagsList[lastTagIndex].PathOffset = (int)bw.BaseStream.Position;
+            bw.Write(tagsList[lastTagIndex].Path.ToCharArray());
             bw.Write((byte)0);
 
             // addend collects how far the data after the file table moves. It starts with the new
@@ -426,19 +426,19 @@ namespace Dark
 
             //cache indexes
             map.header.fileTableIndexOffset = (int)bw.BaseStream.Position;
-            int we = 0;
+            int chunkStart = 0;
             // The existing entries are copied unchanged, since no path before the last slot moved.
-            int se = (tagsList.Length * 4);
-            bw.Write(fileTableIndex, we, se);
+            int chunkLength = (tagsList.Length * 4);
+            bw.Write(fileTableIndex, chunkStart, chunkLength);
 
             // This is the gap between the end of the old index entries and the following table.
-            differenceOfIndexOffset = offsetOfSecondTable - (indexSize + se);
+            differenceOfIndexOffset = offsetOfSecondTable - (fileTableIndexStart + chunkLength);
 
             bw.Write(lastPathIndexOffset);
             addend += 4;
             #region padding
             // This pads the index, now holding one more entry, to a 512 boundary.
-            paddingOffset = 512 - ((se + 4) % 512);
+            paddingOffset = 512 - ((chunkLength + 4) % 512);
             if (paddingOffset == 512)
                 paddingOffset = 0;
             else
@@ -452,40 +452,41 @@ namespace Dark
             // lastindexaddend keeps the shift of the data that starts at the following table,
             // taken before the index and meta changes.
             int lastindexaddend = addend;
-            // we and se are the start and length of each chunk within fileTableIndex. Each chunk
-            // is copied, then the matching header pointer is set to where it now begins.
-            we = se + differenceOfIndexOffset;
-            se = map.header.strangeFileStringsOffset - (indexSize + we);
-            bw.Write(fileTableIndex, we, se);
+            // chunkStart and chunkLength are the start and length of each chunk within
+            // fileTableIndex. Each chunk is copied, then the matching header pointer is set to
+            // where it now begins.
+            chunkStart = chunkLength + differenceOfIndexOffset;
+            chunkLength = map.header.strangeFileStringsOffset - (fileTableIndexStart + chunkStart);
+            bw.Write(fileTableIndex, chunkStart, chunkLength);
 
             map.header.strangeFileStringsOffset = (int)bw.BaseStream.Position;
-            we += se;
-            se = map.header.indexOffset - (indexSize + we);
-            bw.Write(fileTableIndex, we, se);
+            chunkStart += chunkLength;
+            chunkLength = map.header.indexOffset - (fileTableIndexStart + chunkStart);
+            bw.Write(fileTableIndex, chunkStart, chunkLength);
             map.header.indexOffset = (int)bw.BaseStream.Position;
-            we += se;
-            se = map.index.offsetOfObjectIndex - (indexSize + we);
-            bw.Write(fileTableIndex, we, se);
+            chunkStart += chunkLength;
+            chunkLength = map.index.offsetOfObjectIndex - (fileTableIndexStart + chunkStart);
+            bw.Write(fileTableIndex, chunkStart, chunkLength);
             map.index.offsetOfObjectIndex = (int)bw.BaseStream.Position;
-            we += se;
+            chunkStart += chunkLength;
             // This copies every index entry except the last. The new tag's entry is then written
             // in the last slot, followed by the moved last tag.
-            se = (map.tags.tagsList.Length - 1) * 16;
+            chunkLength = (map.tags.tagsList.Length - 1) * 16;
             //index tags
-            bw.Write(fileTableIndex, we, se);
+            bw.Write(fileTableIndex, chunkStart, chunkLength);
 
             bw.Write(map.Reverse(newTag.Type).ToCharArray());
-            bw.Write(newTag.Ident = tagsList[tagsListCount].Ident);
-            bw.Write(newTag.RawMetaOffset = tagsList[tagsListCount].RawMetaOffset);
-            newTag.MetaOffset = tagsList[tagsListCount].MetaOffset;
+            bw.Write(newTag.Ident = tagsList[lastTagIndex].Ident);
+            bw.Write(newTag.RawMetaOffset = tagsList[lastTagIndex].RawMetaOffset);
+            newTag.MetaOffset = tagsList[lastTagIndex].MetaOffset;
             bw.Write(newTag.MetaSize);
             addend += 16;
-            bw.Write(map.Reverse(tagsList[tagsListCount].Type).ToCharArray());
+            bw.Write(map.Reverse(tagsList[lastTagIndex].Type).ToCharArray());
             // Adding 65537 (0x10001) raises both 16-bit halves of the ident by 1.
-            bw.Write(tagsList[tagsListCount].Ident + 65537);
-            bw.Write(tagsList[tagsListCount].RawMetaOffset += newTag.MetaSize);
-            tagsList[tagsListCount].MetaOffset += newTag.MetaSize;
-            bw.Write(tagsList[tagsListCount].MetaSize);
+            bw.Write(tagsList[lastTagIndex].Ident + 65537);
+            bw.Write(tagsList[lastTagIndex].RawMetaOffset += newTag.MetaSize);
+            tagsList[lastTagIndex].MetaOffset += newTag.MetaSize;
+            bw.Write(tagsList[lastTagIndex].MetaSize);
 
             differenceOfIndexOffset = ((int)bw.BaseStream.Position - map.header.indexOffset);
             // If the grown index still fits within indexSize, the extra 16 bytes do not move later
@@ -494,27 +495,27 @@ namespace Dark
             if (differenceOfIndexOffset <= map.header.indexSize)
             {
                 addend -= 16;
-                we += se + 16 + 16;
+                chunkStart += chunkLength + 16 + 16;
             }
             else
             {
-                we += se + 16;
+                chunkStart += chunkLength + 16;
                 map.header.indexSize += 16;
             }
 
             //da new meta
             map.header.metaStart += addend;
-            se = newTag.MetaOffset - (indexSize + we);
+            chunkLength = newTag.MetaOffset - (fileTableIndexStart + chunkStart);
             // The metas before the last tag are copied, then the duplicate, so the duplicate sits
             // at the last tag's old meta offset. The last tag's meta follows, moved by
             // newTag.MetaSize.
-            bw.Write(fileTableIndex, we, se);
+            bw.Write(fileTableIndex, chunkStart, chunkLength);
             bw.Write(tagMeta);
 
             //write the dup'd meta
-            we += se;
-            se = tagsList[tagsListCount].MetaSize;
-            bw.Write(fileTableIndex, we, se);
+            chunkStart += chunkLength;
+            chunkLength = tagsList[lastTagIndex].MetaSize;
+            bw.Write(fileTableIndex, chunkStart, chunkLength);
 
             // This uses the same end padding rule as when a path is written: up to a 512 boundary
             // plus one or two blocks, filled with 205.
@@ -552,12 +553,12 @@ namespace Dark
             bw.Write(map.index.objectCount += 1);
 
             //fix the stupid magics
-            br.BaseStream.Position = tagsList[tagsListCount].MetaOffset + addend + 4;
-            for (int i = 4; i < tagsList[tagsListCount].MetaSize; i += 4)
+            br.BaseStream.Position = tagsList[lastTagIndex].MetaOffset + addend + 4;
+            for (int i = 4; i < tagsList[lastTagIndex].MetaSize; i += 4)
             {
                 int curMagic = br.ReadInt32();
                 int virtualMagic = curMagic - map.index.secondaryMagic;
-                if (virtualMagic >= newTag.MetaOffset && virtualMagic <= newTag.MetaOffset + tagsList[tagsListCount].MetaSize)
+                if (virtualMagic >= newTag.MetaOffset && virtualMagic <= newTag.MetaOffset + tagsList[lastTagIndex].MetaSize)
                 {
                     bw.BaseStream.Position -= 4;
                     bw.Write(curMagic + newTag.MetaSize);
@@ -709,33 +710,33 @@ namespace Dark
                 }
                 bw.Write(newTag.RawMetaOffset += lastindexaddend);
                 bw.BaseStream.Position += 12;
-                bw.Write(tagsList[tagsListCount].RawMetaOffset += lastindexaddend);
+                bw.Write(tagsList[lastTagIndex].RawMetaOffset += lastindexaddend);
                 #endregion
             }
             // The moved last tag receives the new ident. The field at +756 of tag 0's meta and
             // every word in its own meta equal to the old ident are set to it.
-            int newTagIdent = tagsList[tagsListCount].Ident + 65537;
+            int newTagIdent = tagsList[lastTagIndex].Ident + 65537;
             //write globals fixarino
             bw.BaseStream.Position = tagsList[0].MetaOffset + 756;
             bw.Write(newTagIdent);
-            br.BaseStream.Position = tagsList[tagsListCount].MetaOffset;
-            for (int i = 0; i < tagsList[tagsListCount].MetaSize; i += 4)
+            br.BaseStream.Position = tagsList[lastTagIndex].MetaOffset;
+            for (int i = 0; i < tagsList[lastTagIndex].MetaSize; i += 4)
             {
-                if (br.ReadInt32() == tagsList[tagsListCount].Ident)
+                if (br.ReadInt32() == tagsList[lastTagIndex].Ident)
                 {
                     bw.BaseStream.Position -= 4;
                     bw.Write(newTagIdent);
                 }
             }
-            tagsList[tagsListCount].Ident = newTagIdent;
+            tagsList[lastTagIndex].Ident = newTagIdent;
             bw.Close();
             br.Close();
 
             // tagsList is made to mirror the file: the duplicate takes the last slot and the
             // former last tag moves to the end.
             Array.Resize(ref tagsList, tagsList.Length + 1);
-            tagsList[tagsList.Length - 1] = tagsList[tagsListCount];
-            tagsList[tagsListCount] = newTag;
+            tagsList[tagsList.Length - 1] = tagsList[lastTagIndex];
+            tagsList[lastTagIndex] = newTag;
             return newTag;
         }
     }
