@@ -3,7 +3,7 @@ using System;
 namespace Dark
 {
     /// <summary>
-    /// Not really meant to be outside of TagImage.
+    /// Used by BitmapSpecific to decode DXT-compressed bitmaps.
     /// </summary>
     public class DecodeDXT
     {
@@ -35,11 +35,11 @@ namespace Dark
 
                 // When color0 is not greater than color1, the block uses three colors plus a
                 // fourth entry of transparent black.
-                bool twoBit = iColor0 <= iColor1;
+                bool threeColours = iColor0 <= iColor1;
 
                 ColourPalette[0] = il.short_to_rgba(iColor0);
                 ColourPalette[1] = il.short_to_rgba(iColor1);
-                if (!twoBit)
+                if (!threeColours)
                 {
                     ColourPalette[2] = il.GradientColors(ColourPalette[0], ColourPalette[1]);
                     ColourPalette[3] = il.GradientColors(ColourPalette[1], ColourPalette[0]);

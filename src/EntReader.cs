@@ -310,14 +310,14 @@ namespace Dark
                         // Growing one panel pushes every enclosing struct panel to its inner
                         // panel's bottom plus 12. The outer layout then resumes below the
                         // outermost struct.
-                        StructNode nparrent = Nodes[i].Parent;
-                        while (nparrent.Parent != null)
+                        StructNode parent = Nodes[i].Parent;
+                        while (parent.Parent != null)
                         {
-                            nparrent.Parent.yposPanel = nparrent.panel.Bottom + 12;
-                            nparrent.Parent.panel.Height = nparrent.Parent.yposPanel;
-                            nparrent = nparrent.Parent;
+                            parent.Parent.yposPanel = parent.panel.Bottom + 12;
+                            parent.Parent.panel.Height = parent.Parent.yposPanel;
+                            parent = parent.Parent;
                         }
-                        ypos = nparrent.panel.Bottom + 12;
+                        ypos = parent.panel.Bottom + 12;
                     }
                 }
             }

@@ -387,7 +387,7 @@ namespace Dark
                 MapForm mForm = (MapForm)form;
                 // Each window gets its own clone because a TreeNode can belong to only one tree at
                 // a time.
-                mForm.tv4.Nodes.Add((TreeNode)node.Clone());
+                mForm.clonerMemoryTree.Nodes.Add((TreeNode)node.Clone());
             }
         }
 
@@ -398,14 +398,14 @@ namespace Dark
         /// <param name="form1"></param>
         public static void RemoveClonerMemoryNode(int indx, Form1 form1)
         {
-            // indx must refer to the same position in clonerMemoryNodes and in every window's tv4.
-            // This holds only while each window's tv4 got its nodes in the same order through
-            // AddClonerMemoryNode.
+            // indx must refer to the same position in clonerMemoryNodes and in every window's
+            // clonerMemoryTree. This holds only while each window's clonerMemoryTree got its nodes
+            // in the same order through AddClonerMemoryNode.
             clonerMemoryNodes.RemoveAt(indx);
             foreach (Form form in form1.MdiChildren)
             {
                 MapForm mForm = (MapForm)form;
-                mForm.tv4.Nodes.RemoveAt(indx);
+                mForm.clonerMemoryTree.Nodes.RemoveAt(indx);
             }
         }
     }
@@ -528,7 +528,7 @@ namespace Dark
     public struct IDSize
     {
         public int ID;
-        public byte SizeMayb; //don't know if it's always 00, but it appears to be. Size in the unicode table divided by 0x0C to get offset fixed in Language chunk
+        public byte Size; //don't know if it's always 00, but it appears to be. Size in the unicode table divided by 0x0C to get offset fixed in Language chunk
 
         /// <summary>
         /// The second byte is ignored; only iSize is kept.
@@ -536,7 +536,7 @@ namespace Dark
         public IDSize(int iID, byte uselessByte, byte iSize)
         {
             ID = iID;
-            SizeMayb = iSize;
+            Size = iSize;
         }
 
     }

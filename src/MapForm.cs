@@ -16,7 +16,7 @@ namespace Dark
         /// <summary>
         /// The cloner memory, kept the same in every map window by Globals.
         /// </summary>
-        public TreeView tv4;
+        public TreeView clonerMemoryTree;
         public TreeView tagTree;
         public ToolStripComboBox sortBox;
         public ToolStripComboBox typeBox;
@@ -62,16 +62,16 @@ namespace Dark
             tagTree.HideSelection = false;
             tagTree.AfterSelect += tagTree_AfterSelect;
 
-            tv4 = new TreeView();
-            tv4.Dock = DockStyle.Fill;
-            tv4.HideSelection = false;
+            clonerMemoryTree = new TreeView();
+            clonerMemoryTree.Dock = DockStyle.Fill;
+            clonerMemoryTree.HideSelection = false;
             ContextMenuStrip clonerMenu = new ContextMenuStrip();
             clonerMenu.Items.Add("Inject into this map", null, delegate { InjectClonerNode(); });
             clonerMenu.Items.Add("Remove", null, delegate { RemoveClonerNode(); });
-            tv4.ContextMenuStrip = clonerMenu;
-            tv4.NodeMouseClick += delegate(object sender, TreeNodeMouseClickEventArgs e) { tv4.SelectedNode = e.Node; };
+            clonerMemoryTree.ContextMenuStrip = clonerMenu;
+            clonerMemoryTree.NodeMouseClick += delegate(object sender, TreeNodeMouseClickEventArgs e) { clonerMemoryTree.SelectedNode = e.Node; };
             foreach (TreeNode node in Globals.clonerMemoryNodes)
-                tv4.Nodes.Add((TreeNode)node.Clone());
+                clonerMemoryTree.Nodes.Add((TreeNode)node.Clone());
 
             SplitContainer left = new SplitContainer();
             left.Orientation = Orientation.Horizontal;
@@ -82,7 +82,7 @@ namespace Dark
             GroupBox clonerBox = new GroupBox();
             clonerBox.Text = "Cloner memory";
             clonerBox.Dock = DockStyle.Fill;
-            clonerBox.Controls.Add(tv4);
+            clonerBox.Controls.Add(clonerMemoryTree);
             left.Panel2.Controls.Add(clonerBox);
 
             tabs = new TabControl();
@@ -324,19 +324,19 @@ namespace Dark
 
         void InjectClonerNode()
         {
-            if (tv4.SelectedNode == null)
+            if (clonerMemoryTree.SelectedNode == null)
                 return;
-            Tag tag = (Tag)tv4.SelectedNode.Tag;
+            Tag tag = (Tag)clonerMemoryTree.SelectedNode.Tag;
             map.TagInjector(tag, File.ReadAllBytes(tag.MetaExtractPath));
             ReloadMap();
         }
 
         void RemoveClonerNode()
         {
-            if (tv4.SelectedNode == null)
+            if (clonerMemoryTree.SelectedNode == null)
                 return;
-            File.Delete(((Tag)tv4.SelectedNode.Tag).MetaExtractPath);
-            Globals.RemoveClonerMemoryNode(tv4.SelectedNode.Index, form1);
+            File.Delete(((Tag)clonerMemoryTree.SelectedNode.Tag).MetaExtractPath);
+            Globals.RemoveClonerMemoryNode(clonerMemoryTree.SelectedNode.Index, form1);
         }
 
         protected override void OnFormClosed(FormClosedEventArgs e)

@@ -11,13 +11,13 @@ namespace Dark.Tests
     {
         static string[] Memory(MapForm mapForm)
         {
-            return mapForm.tv4.Nodes.Cast<TreeNode>().Select(node => node.Text).ToArray();
+            return mapForm.clonerMemoryTree.Nodes.Cast<TreeNode>().Select(node => node.Text).ToArray();
         }
 
         static void ClickMemory(MapForm mapForm, int node, string item)
         {
-            mapForm.tv4.SelectedNode = mapForm.tv4.Nodes[node];
-            mapForm.tv4.ContextMenuStrip.Items.Cast<ToolStripItem>().First(i => i.Text == item).PerformClick();
+            mapForm.clonerMemoryTree.SelectedNode = mapForm.clonerMemoryTree.Nodes[node];
+            mapForm.clonerMemoryTree.ContextMenuStrip.Items.Cast<ToolStripItem>().First(i => i.Text == item).PerformClick();
         }
 
         static RawDataChunk[] Chunks(MapForm mapForm, int tagIndex)
