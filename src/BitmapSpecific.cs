@@ -601,10 +601,12 @@ namespace Dark
                     map.tags.tagsList[i].MetaOffset += run;
                 }
             }
-            bw.BaseStream.Position = map.tags.tagsList[(map.tags.tagsList.Length - 1)].MetaOffset + map.tags.tagsList[(map.tags.tagsList.Length - 1)].MetaSize;
-            int sectionOffset = (int)(512 - bw.BaseStream.Position % 512); sectionOffset += (sectionOffset == 512 ? 512 : (512 + 512));
+            bw.BaseStream.Position = map.tags.tagsList[map.tags.tagsList.Length - 1].MetaOffset + map.tags.tagsList[map.tags.tagsList.Length - 1].MetaSize;
+            int sectionOffset = (int)(512 - bw.BaseStream.Position % 512);
+            sectionOffset += sectionOffset == 512 ? 512 : 1024;
             int file_size = (int)(bw.BaseStream.Position + sectionOffset);
-            for (; bw.BaseStream.Position < file_size; ) { bw.Write((byte)205); }
+            while (bw.BaseStream.Position < file_size)
+                bw.Write((byte)205);
             bw.BaseStream.SetLength(file_size);
             bw.BaseStream.Position = 0x08;
             bw.Write(file_size);

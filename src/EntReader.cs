@@ -72,7 +72,7 @@ namespace Dark
                         // node, so a missing end tag does not swallow later fields.
                         if (atmBitmask != null)
                         {
-                            BaseNode p = ReadLine();
+                            BaseNode p = ReadNode();
 
 
                             if (p.NodeType == NodeType.Option )
@@ -87,7 +87,7 @@ namespace Dark
                         }
                         else if (atmEnum != null)
                         {
-                            BaseNode p = ReadLine();
+                            BaseNode p = ReadNode();
 
 
                             if (p.NodeType == NodeType.Option)
@@ -102,7 +102,7 @@ namespace Dark
                         }
                         else if (TagJustRead)
                         {
-                            BaseNode p = ReadLine();
+                            BaseNode p = ReadNode();
 
                             if (p.NodeType != NodeType.ID)
                             {
@@ -112,7 +112,7 @@ namespace Dark
                         }
                         else
                         {
-                            Nodes.Add(ReadLine());
+                            Nodes.Add(ReadNode());
                         }
                         break;
 
@@ -151,7 +151,7 @@ namespace Dark
         /// Maps an element name, in any case, to a node. Every node gets the open struct as its
         /// parent. Unknown names yield a bare BaseNode, which Load still adds to Nodes.
         /// </summary>
-        BaseNode ReadLine()
+        BaseNode ReadNode()
         {
             string Name = Reader.Name.ToLower();
             switch (Name)

@@ -168,21 +168,19 @@ namespace Dark
             {
                 BinaryReader br = new BinaryReader(bw.BaseStream);
 
-                byte[] pathIndexToEnd = new byte[0];
-                byte[] postFilePath = new byte[0];
                 //read the tagsList which are after the branch path
                 br.BaseStream.Position = tagsList[selectedIndex].PathOffset + tagsList[selectedIndex].PathLength;
                 // This reads everything after the old path text up to the end of the file table,
                 // including the old terminator. It must be captured before the longer path
                 // overwrites it.
-                postFilePath = br.ReadBytes((map.header.fileTableOffset + map.header.fileTableSize) - (int)br.BaseStream.Position);
+                byte[] postFilePath = br.ReadBytes((map.header.fileTableOffset + map.header.fileTableSize) - (int)br.BaseStream.Position);
 
                 //readthetagsoffset
                 int oldIndexGap = map.header.fileTableIndexOffset - (int)br.BaseStream.Position;
                 // This reads everything from the path index to the end of the file. Once the table
                 // grows it is rewritten after the new padding.
                 br.BaseStream.Position = map.header.fileTableIndexOffset;
-                pathIndexToEnd = br.ReadBytes((int)(br.BaseStream.Length - br.BaseStream.Position));
+                byte[] pathIndexToEnd = br.ReadBytes((int)(br.BaseStream.Length - br.BaseStream.Position));
                 // The new path is followed by the saved tail, so every later path moves by the
                 // change in length.
                 bw.BaseStream.Position = tagsList[selectedIndex].PathOffset;
