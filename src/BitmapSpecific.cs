@@ -508,16 +508,11 @@ namespace Dark
                         oValue.a = byteArray[ii + 3];
                         byte nValue = 0;
                         float smallestDistance = float.MaxValue;
-                        RGBA_ByteColor tempValue = new RGBA_ByteColor();
                         for (int z = 0; z < 256; z++)
                         {
-                            tempValue.r = H2Palette[z].r;
-                            tempValue.g = H2Palette[z].g;
-                            tempValue.b = H2Palette[z].b;
-                            tempValue.a = H2Palette[z].a;
-                            float d = (((oValue.r - tempValue.r) * (oValue.r - tempValue.r)) +
-                                ((oValue.g - tempValue.g) * (oValue.g - tempValue.g)) +
-                                ((oValue.b - tempValue.b) * (oValue.b - tempValue.b)));
+                            float d = (((oValue.r - H2Palette[z].r) * (oValue.r - H2Palette[z].r)) +
+                                ((oValue.g - H2Palette[z].g) * (oValue.g - H2Palette[z].g)) +
+                                ((oValue.b - H2Palette[z].b) * (oValue.b - H2Palette[z].b)));
                             if (d <= smallestDistance)
                             {
                                 nValue = (byte)z;

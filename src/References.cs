@@ -226,9 +226,9 @@ namespace Dark
                             br.BaseStream.Position = map.tags.tagsList[map.tags.selectedIndex].MetaOffset + iData.Offset;
                             iData.Type = map.Reverse(new string(br.ReadChars(4)));
                             iData.ID = br.ReadInt32();
-                            int tmpID = map.tags.FindTagIndexByID(iData.ID);
+                            int tagIndex = map.tags.FindTagIndexByID(iData.ID);
                             // A lookup result of -1 is shown as Nulled Out.
-                            iData.Path = tmpID == -1 ? "Nulled Out" : map.tags.tagsList[tmpID].Path;
+                            iData.Path = tagIndex == -1 ? "Nulled Out" : map.tags.tagsList[tagIndex].Path;
                             iData.RefType = RefTypes.Dependency;
                             iList.Add(iData);
                         }
@@ -244,8 +244,8 @@ namespace Dark
                                     iData.Offset = br.BaseStream.Position - map.tags.tagsList[map.tags.selectedIndex].MetaOffset;
                                     iData.Type = map.Reverse(new string(br.ReadChars(4)));
                                     iData.ID = br.ReadInt32();
-                                    int tmpID = map.tags.FindTagIndexByID(iData.ID);
-                                    iData.Path = tmpID == -1 ? "Nulled Out" : map.tags.tagsList[tmpID].Path;
+                                    int tagIndex = map.tags.FindTagIndexByID(iData.ID);
+                                    iData.Path = tagIndex == -1 ? "Nulled Out" : map.tags.tagsList[tagIndex].Path;
                                     iData.RefType = RefTypes.Dependency;
                                     iList.Add(iData);
                                 }
@@ -262,9 +262,9 @@ namespace Dark
                             iData.Offset = idn.Offset - 4;
                             br.BaseStream.Position = map.tags.tagsList[map.tags.selectedIndex].MetaOffset + idn.Offset;
                             iData.ID = br.ReadInt32();
-                            int tmpID = map.tags.FindTagIndexByID(iData.ID);
-                            iData.Type = tmpID == -1 ? "" : map.tags.tagsList[tmpID].Type;
-                            iData.Path = tmpID == -1 ? "Nulled Out" : map.tags.tagsList[tmpID].Path;
+                            int tagIndex = map.tags.FindTagIndexByID(iData.ID);
+                            iData.Type = tagIndex == -1 ? "" : map.tags.tagsList[tagIndex].Type;
+                            iData.Path = tagIndex == -1 ? "Nulled Out" : map.tags.tagsList[tagIndex].Path;
                             iData.RefType = RefTypes.LoneID;
                             iList.Add(iData);
                         }
@@ -279,9 +279,9 @@ namespace Dark
                                     br.BaseStream.Position = idn.Parent.translation + ((j * idn.Parent.Size) + idn.Offset);
                                     iData.Offset = br.BaseStream.Position - map.tags.tagsList[map.tags.selectedIndex].MetaOffset - 4;
                                     iData.ID = br.ReadInt32();
-                                    int tmpID = map.tags.FindTagIndexByID(iData.ID);
-                                    iData.Type = tmpID == -1 ? "" : map.tags.tagsList[tmpID].Type;
-                                    iData.Path = tmpID == -1 ? "Nulled Out" : map.tags.tagsList[tmpID].Path;
+                                    int tagIndex = map.tags.FindTagIndexByID(iData.ID);
+                                    iData.Type = tagIndex == -1 ? "" : map.tags.tagsList[tagIndex].Type;
+                                    iData.Path = tagIndex == -1 ? "Nulled Out" : map.tags.tagsList[tagIndex].Path;
                                     iData.RefType = RefTypes.LoneID;
                                     iList.Add(iData);
                                 }
